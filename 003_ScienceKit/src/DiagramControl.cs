@@ -629,6 +629,7 @@ namespace ScienceKit
 				case LabelPosition.Below: ys += size.Height * 0.5f; break;
 				case LabelPosition.Left: xs -= size.Width * 0.5f; break;
 				case LabelPosition.Right: xs += size.Width * 0.5f; break;
+				case LabelPosition.TopLeft: xs += size.Width * 0.5f; ys += size.Height * 0.5f; break;
 			}
 			if (Orientation == LabelOrientation.Slanted)
 			{

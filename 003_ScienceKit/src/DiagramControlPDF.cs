@@ -21,6 +21,12 @@ namespace ScienceKit
 
         public XGraphics XGraphics { get { return gfx; } }
 
+        static DiagramControlPDF()
+        {
+            if (PdfSharp.Fonts.GlobalFontSettings.FontResolver == null)
+                PdfSharp.Fonts.GlobalFontSettings.FontResolver = new PdfSharp.Snippets.Font.FailsafeFontResolver();
+        }
+
         public override void Start()
         {
             Start(600, 450);
@@ -46,7 +52,7 @@ namespace ScienceKit
             // page size.
             SetCoordTransformation();
             XPdfFontOptions options = new XPdfFontOptions(PdfFontEncoding.Unicode, PdfFontEmbedding.None);
-            font = new XFont(diagramFont.Name, (double)diagramFont.Size, XFontStyle.Regular);
+            font = new XFont(diagramFont.Name, (double)diagramFont.Size, XFontStyleEx.Regular);
         }
 
         // use this to export to an external PDF document with an existing graphic context
@@ -60,7 +66,7 @@ namespace ScienceKit
             bmHeight = (int)(double)gfx.PdfPage.Height;
             labelsCount = 0;
             SetCoordTransformation();
-            font = new XFont(diagramFont.Name, (double)diagramFont.Size, XFontStyle.Regular);
+            font = new XFont(diagramFont.Name, (double)diagramFont.Size, XFontStyleEx.Regular);
         }
 
         public void FinishPDF(string filename)
@@ -81,7 +87,7 @@ namespace ScienceKit
             if (pdf != null) pdf.Dispose();
         }
 
-        private void DrawStringWorkaround(string s, XBrush brush, double x, double y)
+        private void DrawStringWorkaround(string s, Brush brush, double x, double y)
         {
             // The text is shifted down by 80% of its measured height so that y acts as the top of
             // the text rather than its baseline.
@@ -321,5 +327,30 @@ namespace ScienceKit
             // need at least 100 entries.
             if (labelsCount > 99) labelsCount = 99;
         }
+    }
+}
+
+namespace ScienceKit
+{
+    /// <summary>
+    /// Lets DiagramControlPDF draw with the System.Drawing pens, brushes and points it is given.
+    /// </summary>
+    internal static class XGraphicsSystemDrawing
+    {
+        private static XPen X(Pen pen) { return new XPen(XColor.FromArgb(pen.Color.ToArgb()), pen.Width); }
+        private static XBrush X(Brush brush)
+        {
+            SolidBrush solid = brush as SolidBrush;
+            return new XSolidBrush(XColor.FromArgb(solid != null ? solid.Color.ToArgb() : Color.Black.ToArgb()));
+        }
+
+        public static void DrawLine(this XGraphics gfx, Pen pen, double x1, double y1, double x2, double y2) { gfx.DrawLine(X(pen), x1, y1, x2, y2); }
+        public static void DrawLines(this XGraphics gfx, Pen pen, Point[] points)
+        {
+            gfx.DrawLines(X(pen), System.Array.ConvertAll(points, p => new XPoint(p.X, p.Y)));
+        }
+        public static void DrawRectangle(this XGraphics gfx, Pen pen, double x, double y, double width, double height) { gfx.DrawRectangle(X(pen), x, y, width, height); }
+        public static void DrawRectangle(this XGraphics gfx, Brush brush, double x, double y, double width, double height) { gfx.DrawRectangle(X(brush), x, y, width, height); }
+        public static void DrawString(this XGraphics gfx, string s, XFont font, Brush brush, double x, double y) { gfx.DrawString(s, font, X(brush), x, y); }
     }
 }

@@ -6,12 +6,12 @@ namespace ScienceKit {
   // ======================================================================
   // Annotation data
   // ======================================================================
-  public enum LabelOrientation { Horizontal, HorizontalCollMoveDown = -1, HorizontalCollMoveUp = -2, VerticalUp = 1, Slanted = 2 };
+  public enum LabelOrientation { Horizontal, Standard = Horizontal, HorizontalCollMoveDown = -1, HorizontalCollMoveUp = -2, VerticalUp = 1, Slanted = 2 };
   /// <summary>
-  /// Values run 0 to 4 in declared order.
+  /// Values run 0 to 5 in declared order.
   /// </summary>
-  public enum LabelPosition { Centered, Above, Below, Left, Right };
-  public enum CurveStyle { Points, Lines, PointsAndLines }
+  public enum LabelPosition { Centered, Above, Below, Left, Right, TopLeft };
+  public enum CurveStyle { Points, Lines, PointsAndLines, Point = Points, Continuous = Lines }
 
   // ======================================================================
   // Color Scaling

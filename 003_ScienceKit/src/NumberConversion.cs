@@ -6,7 +6,7 @@ namespace ScienceKit
     /// <summary>
     /// Various functions to convert numbers to strings. See also BitConverter.
     /// </summary>
-    public class NumberConversion
+    public static class NumberConversion
     {
         /// <summary>
         /// Index 6 is the unit factor 1. prefix and factor run in parallel, from 1e-18 to 1e12.
@@ -96,7 +96,7 @@ namespace ScienceKit
         /// <summary>
         /// Converts a software version like 1.3.6.10 to an integer 16975370
         /// </summary>
-        public static int SoftwareVersionToInt(string version)
+        public static int SoftwareVersionToInt(this string version)
         {
             // Each part must be 0 to 255. Larger parts carry into the next byte, and the top part
             // is also limited by the int sign.

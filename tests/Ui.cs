@@ -1,0 +1,153 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using LaserControl;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+  /// <summary>
+  /// Runs the program's windows on their own thread and answers the modal boxes they open.
+  /// </summary>
+  public static class Ui
+  {
+    /// <summary>
+    /// Gives each test run its own user data folders.
+    /// </summary>
+    static Ui()
+    {
+      string root = Path.Combine(Path.GetTempPath(), "lasercontrol-tests-" + Guid.NewGuid().ToString("N"));
+      Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "data"));
+      Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
+    }
+
+    public static string NewTempDir()
+    {
+      string dir = Path.Combine(Path.GetTempPath(), "lasercontrol-tests-" + Guid.NewGuid().ToString("N"));
+      Directory.CreateDirectory(dir);
+      return dir;
+    }
+
+    /// <summary>
+    /// Runs body on a new STA thread and rethrows what it threw.
+    /// </summary>
+    public static void OnThread(Action body)
+    {
+      Exception error = null;
+      Thread t = new Thread(() => { try { body(); } catch (Exception ex) { error = ex; } });
+      t.SetApartmentState(ApartmentState.STA);
+      t.Start();
+      if (!t.Join(TimeSpan.FromSeconds(90))) throw new TimeoutException("The window did not close.");
+      if (error != null) throw new Exception(error.Message, error);
+    }
+
+    /// <summary>
+    /// Starts the program as its entry point does. Each modal box is given to answer, which
+    /// closes it and returns true (a box it leaves open is offered again). Once the main window
+    /// is shown and no box is open, script runs on it and the window is closed.
+    /// </summary>
+    public static void RunProgram(Func<Form, bool> answer, Action<MainForm> script)
+    {
+      OnThread(() =>
+      {
+        Exception error = null;
+        bool scriptDone = false;
+        System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (s, e) =>
+        {
+          List<Form> forms = Application.OpenForms.Cast<Form>().ToList();
+          foreach (Form f in forms.Where(f => !(f is MainForm) && f.Visible))
+            if (answer(f)) return;
+          MainForm main = forms.OfType<MainForm>().FirstOrDefault();
+          if (scriptDone || main == null || !main.Visible || forms.Any(f => f != main && f.Visible)) return;
+          scriptDone = true;
+          try { script(main); }
+          catch (Exception ex) { error = ex; }
+          main.Close();
+        };
+        timer.Start();
+        typeof(MainForm).Assembly.EntryPoint.Invoke(null, null);
+        timer.Dispose();
+        if (error != null) throw new Exception(error.Message, error);
+      });
+    }
+
+    /// <summary>
+    /// Answers the first start's About box and the report of the test host's own command line
+    /// arguments with OK and picks the simulated laser in the device selection; then leaves the
+    /// rest to next.
+    /// </summary>
+    public static Func<Form, bool> OpenSimulatedLaser(Func<Form, bool> next)
+    {
+      return f =>
+      {
+        if (f is AboutBox1 || f.Text == "Error parsing command line") return Click(f, "OK");
+        if (f is ScienceKit.DeviceSelectForm)
+        {
+          ListBox list = Field<ListBox>(f, "deviceListBox");
+          list.SelectedIndex = list.Items.Cast<RgbDriverKit.Device>().ToList().FindIndex(d => d is RgbDriverKit.SimulatedLaser);
+          return Click(f, "OK");
+        }
+        return next(f);
+      };
+    }
+
+    public static bool Click(Control parent, string text)
+    {
+      Button b = AllControls(parent).OfType<Button>().First(c => c.Text.Replace("&", "") == text);
+      b.PerformClick();
+      return true;
+    }
+
+    public static IEnumerable<Control> AllControls(Control parent)
+    {
+      foreach (Control c in parent.Controls)
+      {
+        yield return c;
+        foreach (Control d in AllControls(c)) yield return d;
+      }
+    }
+
+    /// <summary>
+    /// The text of a message box.
+    /// </summary>
+    public static string Message(Form box)
+    {
+      FieldInfo f = box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+      return f == null ? box.Text : (string)f.GetValue(box);
+    }
+
+    public static T Field<T>(object o, string name)
+    {
+      for (Type t = o.GetType(); t != null; t = t.BaseType)
+      {
+        FieldInfo f = t.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public);
+        if (f != null) return (T)f.GetValue(o);
+      }
+      throw new MissingFieldException(o.GetType().Name, name);
+    }
+
+    public static void SetField(object o, string name, object value)
+    {
+      o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(o, value);
+    }
+
+    public static object Call(object o, string method, params object[] args)
+    {
+      try
+      {
+        return o.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public).Invoke(o, args);
+      }
+      catch (TargetInvocationException ex)
+      {
+        throw ex.InnerException;
+      }
+    }
+  }
+}
