@@ -48,32 +48,72 @@ namespace Tests
     }
 
     /// <summary>
-    /// Starts the program as its entry point does. Each modal box is given to answer, which
-    /// closes it and returns true (a box it leaves open is offered again). Once the main window
-    /// is shown and no box is open, script runs on it and the window is closed.
+    /// Creates and runs the main window as the program's entry point does. Each modal box is given
+    /// to answer, which closes it and returns true (a box it leaves open is offered again). Once
+    /// the window has been shown (and its start dialogs are done), script runs on it and the
+    /// window is closed.
     /// </summary>
     public static void RunProgram(Func<Form, bool> answer, Action<MainForm> script)
     {
-      OnThread(() =>
+      Run(answer, () =>
       {
         Exception error = null;
-        bool scriptDone = false;
-        System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (s, e) =>
+        Application.EnableVisualStyles();
+        MainForm main = new MainForm();
+        main.Shown += (s, e) => main.BeginInvoke(new Action(() =>
         {
-          List<Form> forms = Application.OpenForms.Cast<Form>().ToList();
-          foreach (Form f in forms.Where(f => !(f is MainForm) && f.Visible))
-            if (answer(f)) return;
-          MainForm main = forms.OfType<MainForm>().FirstOrDefault();
-          if (scriptDone || main == null || !main.Visible || forms.Any(f => f != main && f.Visible)) return;
-          scriptDone = true;
+          try { script(main); }
+          catch (Exception ex) { error = ex; }
+          main.Close();
+        }));
+        Application.Run(main);
+        return error;
+      });
+    }
+
+    /// <summary>
+    /// Starts the program through its entry point; once the main window shows an open device,
+    /// script runs on it and the window is closed.
+    /// </summary>
+    public static void RunEntryPoint(Func<Form, bool> answer, Action<MainForm> script)
+    {
+      Run(answer, () =>
+      {
+        Exception error = null;
+        System.Windows.Forms.Timer scriptTimer = new System.Windows.Forms.Timer { Interval = 100 };
+        scriptTimer.Tick += (s, e) =>
+        {
+          MainForm main = Application.OpenForms.OfType<MainForm>().FirstOrDefault();
+          if (main == null || !Field<System.Windows.Forms.Timer>(main, "laserUpdateTimer").Enabled) return;
+          scriptTimer.Stop();
           try { script(main); }
           catch (Exception ex) { error = ex; }
           main.Close();
         };
-        timer.Start();
+        scriptTimer.Start();
         typeof(MainForm).Assembly.EntryPoint.Invoke(null, null);
-        timer.Dispose();
+        scriptTimer.Dispose();
+        return error;
+      });
+    }
+
+    /// <summary>
+    /// Runs the window on its own thread while a timer gives each new modal box to answer.
+    /// </summary>
+    private static void Run(Func<Form, bool> answer, Func<Exception> window)
+    {
+      OnThread(() =>
+      {
+        HashSet<Form> answered = new HashSet<Form>();
+        System.Windows.Forms.Timer boxTimer = new System.Windows.Forms.Timer { Interval = 50 };
+        boxTimer.Tick += (s, e) =>
+        {
+          foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => !(f is MainForm) && f.Visible && !answered.Contains(f)).ToList())
+            if (answer(f)) answered.Add(f);
+        };
+        boxTimer.Start();
+        Exception error = window();
+        boxTimer.Dispose();
         if (error != null) throw new Exception(error.Message, error);
       });
     }
@@ -81,7 +121,7 @@ namespace Tests
     /// <summary>
     /// Answers the first start's About box and the report of the test host's own command line
     /// arguments with OK and picks the simulated laser in the device selection; then leaves the
-    /// rest to next.
+    /// rest to next, and answers Yes to switching off at the close what next leaves.
     /// </summary>
     public static Func<Form, bool> OpenSimulatedLaser(Func<Form, bool> next)
     {
@@ -94,8 +134,36 @@ namespace Tests
           list.SelectedIndex = list.Items.Cast<RgbDriverKit.Device>().ToList().FindIndex(d => d is RgbDriverKit.SimulatedLaser);
           return Click(f, "OK");
         }
-        return next(f);
+        // A laser left on is switched off when the test closes the window.
+        return next(f) || (f.Text == "Closing Ltune" && Click(f, "Yes"));
       };
+    }
+
+    /// <summary>
+    /// Lets the window handle its messages (timers included) for the given time.
+    /// </summary>
+    public static void Wait(int milliseconds)
+    {
+      DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
+      do { Application.DoEvents(); Thread.Sleep(10); } while (DateTime.Now < end);
+    }
+
+    /// <summary>
+    /// Lets the window handle its messages until condition holds; false after the time-out.
+    /// </summary>
+    public static bool WaitUntil(Func<bool> condition, int milliseconds)
+    {
+      DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
+      while (!condition() && DateTime.Now < end) Wait(20);
+      return condition();
+    }
+
+    /// <summary>
+    /// Types a value into the slider's number box, as the user does.
+    /// </summary>
+    public static void UserSets(ValueSlider slider, float value)
+    {
+      Field<NumericUpDown>(slider, "numericUpDown").Value = (decimal)value;
     }
 
     public static bool Click(Control parent, string text)

@@ -109,7 +109,7 @@ namespace DeviceClasses
 		}
 		private static string GetRegKey(RegistryHive RegHive, string KeyName, string PropertyName)
 		{
-			var hklm = RegistryKey.OpenRemoteBaseKey(RegHive, "");
+			var hklm = RegistryKey.OpenBaseKey(RegHive, RegistryView.Default);
 			var key = hklm.OpenSubKey(KeyName);
 			if (key == null) return null;
 			var val = key.GetValue(PropertyName);

@@ -1228,8 +1228,8 @@ namespace LaserControl
 
     private static string GetRegKey(RegistryHive RegHive, string KeyName, string PropertyName)
     {
-      // An empty machine name opens the local registry. A missing key or value returns null.
-      RegistryKey rk = RegistryKey.OpenRemoteBaseKey(RegHive, "");
+      // Opens the local registry. A missing key or value returns null.
+      RegistryKey rk = RegistryKey.OpenBaseKey(RegHive, RegistryView.Default);
       RegistryKey key = rk.OpenSubKey(KeyName);
       if (key == null) return null;
 

@@ -22,9 +22,9 @@ namespace LaserControl
 
     public ValueSlider()
     {
-      nameLabel = new Label { AutoSize = false, TextAlign = ContentAlignment.MiddleLeft };
+      nameLabel = new Label { AutoSize = false, TextAlign = ContentAlignment.MiddleRight };
       trackBar = new TrackBar { AutoSize = false, TickStyle = TickStyle.None };
-      numericUpDown = new NumericUpDown { TextAlign = HorizontalAlignment.Right };
+      numericUpDown = new NumericUpDown();
       unitLabel = new Label { AutoSize = false, TextAlign = ContentAlignment.MiddleLeft };
       Size = new Size(427, 21);
       Controls.AddRange(new Control[] { nameLabel, trackBar, numericUpDown, unitLabel });
@@ -39,8 +39,8 @@ namespace LaserControl
     {
       base.OnLayout(e);
       nameLabel.SetBounds(0, 0, 90, Height);
-      trackBar.SetBounds(90, 0, Math.Max(10, Width - 200), Height);
-      numericUpDown.SetBounds(Width - 105, 0, 65, Height);
+      trackBar.SetBounds(90, 0, Math.Max(10, Width - 210), Height);
+      numericUpDown.SetBounds(Width - 115, 0, 75, Height);
       unitLabel.SetBounds(Width - 38, 0, 38, Height);
     }
 
