@@ -103,7 +103,7 @@ namespace Tests
     [Fact]
     public void CancelledSelectionWithoutDeviceSaysNotInitialized()
     {
-      File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ScienceKit", "SelectedDevice.txt"));
+      Ui.ForgetDevice();
       Ui.RunProgram(f => f is ScienceKit.DeviceSelectForm ? Ui.Click(f, "Cancel") : Ui.OpenSimulatedLaser(g => false)(f), main =>
       {
         Assert.Null(Laser(main));

@@ -120,10 +120,10 @@ namespace Tests
 
     /// <summary>
     /// Answers the first start's About box and the report of the test host's own command line
-    /// arguments with OK and picks the simulated laser in the device selection; then leaves the
-    /// rest to next, and answers Yes to switching off at the close what next leaves.
+    /// arguments with OK and picks the device that which accepts in the device selection; then
+    /// leaves the rest to next, and answers Yes to switching off at the close what next leaves.
     /// </summary>
-    public static Func<Form, bool> OpenSimulatedLaser(Func<Form, bool> next)
+    public static Func<Form, bool> OpenDevice(Func<RgbDriverKit.Device, bool> which, Func<Form, bool> next)
     {
       return f =>
       {
@@ -131,12 +131,34 @@ namespace Tests
         if (f is ScienceKit.DeviceSelectForm)
         {
           ListBox list = Field<ListBox>(f, "deviceListBox");
-          list.SelectedIndex = list.Items.Cast<RgbDriverKit.Device>().ToList().FindIndex(d => d is RgbDriverKit.SimulatedLaser);
+          list.SelectedIndex = list.Items.Cast<RgbDriverKit.Device>().ToList().FindIndex(d => which(d));
           return Click(f, "OK");
         }
         // A laser left on is switched off when the test closes the window.
         return next(f) || (f.Text == "Closing Ltune" && Click(f, "Yes"));
       };
+    }
+
+    public static Func<Form, bool> OpenSimulatedLaser(Func<Form, bool> next)
+    {
+      return OpenDevice(d => d is RgbDriverKit.SimulatedLaser, next);
+    }
+
+    /// <summary>
+    /// Forgets the device chosen last time, so that the device selection shows at the start.
+    /// </summary>
+    public static void ForgetDevice()
+    {
+      File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ScienceKit", "SelectedDevice.txt"));
+    }
+
+    /// <summary>
+    /// Lists the FTDI device stand-ins (see stubs/RgbDriverKit/FtdiStandIn.cs).
+    /// </summary>
+    public static void FtdiDevices(string spec)
+    {
+      Environment.SetEnvironmentVariable("FTDI_STANDIN", spec);
+      RgbDriverKit.FtdiStandIn.Reload();
     }
 
     /// <summary>
