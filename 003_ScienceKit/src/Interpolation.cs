@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Globalization;
 using System.IO.Ports;
 using System.Windows.Forms;
 
@@ -74,6 +75,9 @@ namespace ScienceKit
         /// </summary>
         public void SetTable(double[] xArray, double[] yArray)
         {
+            if (xArray.Length > maxPoints) maxPoints = xArray.Length;
+            Clear();
+            for (int i = 0; i < xArray.Length; i++) AddPoint(xArray[i], yArray[i]);
         }
 
         /// <summary>
@@ -106,11 +110,27 @@ namespace ScienceKit
         }
 
         /// <summary>
-        /// Calculates the x value from y using linear interpolation (not implemented)
+        /// Calculates the x value from y using linear interpolation. The y values must rise or fall
+        /// monotonically; outside the table the first or last segment is extended.
         /// </summary>
         public double CalcX(double y)
         {
-            throw new NotImplementedException();
+            if (numPoints < 2)
+            {
+                if (numPoints == 0)
+                {
+                    throw new Exception("No points in interpolation table");
+                }
+                return tableX[0];
+            }
+            bool rising = tableY[numPoints1] > tableY[0];
+            int i = 1;
+            while (i < numPoints1 && (rising ? y > tableY[i] : y < tableY[i])) i++;
+            if (slope[i] == 0)
+            {
+                throw new Exception("Interpolation table is flat, x cannot be found");
+            }
+            return tableX[i - 1] + (y - tableY[i - 1]) / slope[i];
         }
 
         /// <summary>
@@ -172,11 +192,17 @@ namespace ScienceKit
         }
 
         /// <summary>
-        /// Write interpolation table to ascii file (not implemented)
+        /// Write interpolation table to ascii file, one tab-separated x y pair per line
         /// </summary>
         public void SaveTable(string Filename)
         {
-            throw new NotImplementedException();
+            using (StreamWriter w = new StreamWriter(Filename))
+            {
+                for (int i = 0; i < numPoints; i++)
+                {
+                    w.WriteLine(tableX[i].ToString("R", CultureInfo.InvariantCulture) + "\t" + tableY[i].ToString("R", CultureInfo.InvariantCulture));
+                }
+            }
         }
 
         double[] tableX;
