@@ -70,14 +70,11 @@ namespace ScienceKit
 				if (readChar == EOT)
 					throw new Exception ("Bisynch: unknown command");
 
-				response = readChar.ToString ();
-				
-				while (true) {
+				// The value runs up to ETX and may be empty.
+				response = "";
+				while (readChar != ETX) {
+					response += readChar.ToString ();
 					readChar = (char) ReadByte ();
-					if (readChar == ETX)
-						break;
-					else
-						response += readChar.ToString ();
 				}
 				// The block check covers the echo, the payload and ETX, but not STX.
 				readChar = (char) ReadByte ();
