@@ -14,6 +14,7 @@ namespace Tests
     private readonly Process socat;
     public readonly string Port;
     public readonly string PeerPath;
+    private bool disposed;
 
     private SerialLink(string port, string other, string peerPath)
     {
@@ -52,6 +53,8 @@ namespace Tests
 
     public void Dispose()
     {
+      if (disposed) return;
+      disposed = true;
       try { socat.Kill(); } catch (InvalidOperationException) { }
       socat.WaitForExit(2000);
       socat.Dispose();

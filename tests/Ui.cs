@@ -105,14 +105,27 @@ namespace Tests
       OnThread(() =>
       {
         HashSet<Form> answered = new HashSet<Form>();
+        Exception boxError = null;
         System.Windows.Forms.Timer boxTimer = new System.Windows.Forms.Timer { Interval = 50 };
         boxTimer.Tick += (s, e) =>
         {
           foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => !(f is MainForm) && f.Visible && !answered.Contains(f)).ToList())
-            if (answer(f)) answered.Add(f);
+          {
+            try
+            {
+              if (answer(f)) answered.Add(f);
+            }
+            catch (Exception ex)
+            {
+              // A box the test could not answer is closed, so that the window does not hang.
+              boxError = boxError ?? new Exception("Answering '" + f.Text + "': " + ex.Message, ex);
+              answered.Add(f);
+              f.Close();
+            }
+          }
         };
         boxTimer.Start();
-        Exception error = window();
+        Exception error = window() ?? boxError;
         boxTimer.Dispose();
         if (error != null) throw new Exception(error.Message, error);
       });
