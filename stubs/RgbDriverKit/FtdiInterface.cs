@@ -14,7 +14,7 @@ namespace RgbDriverKit
   public abstract class CommunicationInterface
   {
     protected FtdiStandIn device;
-    private bool open;
+    private int session;
 
     public int BaudRate { get; set; }
 
@@ -24,27 +24,26 @@ namespace RgbDriverKit
     {
       device = FindDevice();
       if (device == null || !device.Attached) throw new DeviceNotFoundException("Device not found.");
-      device.Open();
-      open = true;
+      session = device.Open();
     }
 
     public virtual void Close()
     {
-      if (open && device != null) device.Close();
-      open = false;
+      if (IsOpen) device.Close();
+      session = 0;
     }
 
     /// <summary>
     /// False once the device has been unplugged.
     /// </summary>
-    public bool IsOpen { get { return open && device.Attached; } }
+    public bool IsOpen { get { return session != 0 && device.IsOpen && device.Session == session; } }
 
     private FtdiStandIn Link
     {
       get
       {
-        if (!open) throw new DeviceCommunicationException("Port is not open.");
-        if (!device.Attached) throw new DeviceCommunicationException("Device was removed.");
+        if (session != 0 && !device.Attached) throw new DeviceCommunicationException("Device was removed.");
+        if (!IsOpen) throw new DeviceCommunicationException("Port is not open.");
         return device;
       }
     }

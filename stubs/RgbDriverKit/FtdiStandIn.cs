@@ -49,11 +49,20 @@ namespace RgbDriverKit
     public string Description { get; private set; }
     public uint ID { get; private set; }
     public bool WinUsb { get; private set; }
+    private bool attached = true;
     /// <summary>
-    /// False once unplugged.
+    /// False once unplugged, which ends the open session.
     /// </summary>
-    public bool Attached = true;
+    public bool Attached
+    {
+      get { return attached; }
+      set { attached = value; if (!value) IsOpen = false; }
+    }
     public bool IsOpen { get; private set; }
+    /// <summary>
+    /// Counts the sessions, so that a handle from before an unplugging stays closed.
+    /// </summary>
+    internal int Session { get; private set; }
     public Dictionary<string, string> Registers = new Dictionary<string, string>();
     /// <summary>
     /// Every line received, in order.
@@ -96,11 +105,12 @@ namespace RgbDriverKit
       get { return @"\\?\usb#vid_" + (ID >> 16).ToString("x4") + "&pid_" + (ID & 0xffff).ToString("x4") + "#" + SerialNumber; }
     }
 
-    internal void Open()
+    internal int Open()
     {
       if (IsOpen) throw new DeviceCommunicationException("Device is in use by another program.");
       IsOpen = true;
       output.Clear();
+      return ++Session;
     }
 
     internal void Close()

@@ -567,7 +567,7 @@ namespace DeviceClasses
 				}
 				if((err & 0x80)==0x80)
 				{
-					str+="fatal internal error "+ReadString("IE")+",";
+					str+="fatal internal error "+ReadString("IE")+", ";
 				}
 				
 				// An empty string means no error bits are set; ActualTemperature relies on this.
