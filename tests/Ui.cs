@@ -109,6 +109,7 @@ namespace Tests
         System.Windows.Forms.Timer boxTimer = new System.Windows.Forms.Timer { Interval = 50 };
         boxTimer.Tick += (s, e) =>
         {
+          answered.RemoveWhere(f => !f.Visible);   // a form shown again is answered again
           foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => !(f is MainForm) && f.Visible && !answered.Contains(f)).ToList())
           {
             try
@@ -133,7 +134,8 @@ namespace Tests
 
     /// <summary>
     /// Answers the first start's About box and the report of the test host's own command line
-    /// arguments with OK and picks the device that which accepts in the device selection; then
+    /// arguments with OK and picks the device that which accepts in the device selection (Cancel
+    /// when there is none); then
     /// leaves the rest to next, and answers Yes to switching off at the close what next leaves.
     /// </summary>
     public static Func<Form, bool> OpenDevice(Func<RgbDriverKit.Device, bool> which, Func<Form, bool> next)
@@ -145,7 +147,7 @@ namespace Tests
         {
           ListBox list = Field<ListBox>(f, "deviceListBox");
           list.SelectedIndex = list.Items.Cast<RgbDriverKit.Device>().ToList().FindIndex(d => which(d));
-          return Click(f, "OK");
+          return Click(f, list.SelectedIndex < 0 ? "Cancel" : "OK");
         }
         // A laser left on is switched off when the test closes the window.
         return next(f) || (f.Text == "Closing Ltune" && Click(f, "Yes"));

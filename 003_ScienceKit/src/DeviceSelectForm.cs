@@ -78,6 +78,15 @@ namespace ScienceKit
       }
     }
 
+    /// <summary>
+    /// Each showing starts without the answer of the last one.
+    /// </summary>
+    protected override void OnVisibleChanged(EventArgs e)
+    {
+      if (Visible) DialogResult = DialogResult.None;
+      base.OnVisibleChanged(e);
+    }
+
     private void okButton_Click(object sender, EventArgs e)
     {
       if (SelectedDevice != null)

@@ -5,8 +5,8 @@
 // e.g. FTDI_STANDIN="ML001234,MiniLas 488,0x04036014,d2xx,DI=ID0103". Unset: no devices.
 // Each device plays its firmware from its own state: the text protocol (X? reads register X as
 // "0 value", X=v writes it and answers "0"; a register holding "!d" answers error digit d, an
-// unknown one "1"), the legacy "?"/"SYNCHRONIZE" handshake, its USB EEPROM, and after UPDATE= the
-// LPC ISP bootloader with its RAM and flash.
+// unknown one "1"), the legacy "?"/"SYNCHRONIZE" handshake (its reply to "?" is register SYNC),
+// its USB EEPROM, and after UPDATE= the LPC ISP bootloader with its RAM and flash.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -96,7 +96,7 @@ namespace RgbDriverKit
       foreach (var r in new[] {
         "DM=RalbeTec", "DT=" + description, "DS=" + (digits == "" ? "0" : digits), "DI=ID0103", "DO=1.0.0", "DH=1.0",
         "DN=", "DF=A", "DW=488", "LP=50", "P=0", "O=0", "M=0", "MA=0x3F", "S=0", "E=0", "R=0:00",
-        "T=25.0", "TT=25.0", "TD=25.0", "LTN=15.0", "LTP=40.0" })
+        "T=25.0", "TT=25.0", "TD=25.0", "LTN=15.0", "LTP=40.0", "SYNC=SYNCHRONIZE" })
         Registers[r.Substring(0, r.IndexOf('='))] = r.Substring(r.IndexOf('=') + 1);
     }
 
@@ -147,7 +147,7 @@ namespace RgbDriverKit
 
     private void FirmwareLine(string line)
     {
-      if (line == "?") { output.Enqueue("SYNCHRONIZE"); return; }
+      if (line == "?") { output.Enqueue(Registers["SYNC"]); return; }
       if (line == "SYNCHRONIZE") { output.Enqueue("OK"); return; }
       if (line == "BYE" || line == "") return;
       if (line == "INIT") { output.Enqueue("0"); return; }
