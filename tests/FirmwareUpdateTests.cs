@@ -115,6 +115,9 @@ namespace Tests
       LPCBootLoaderD2XX boot = new LPCBootLoaderD2XX("ML001234");
       Assert.Equal("Wrong reply to '?': 'SYNCHRONIZE'", Assert.Throws<Exception>(() => boot.Open()).Message);   // not in the bootloader
       boot.Close();
+      Ui.FtdiDevices("ML001234,MiniLas 488,0x04036014,d2xx,SYNC=Synchronized");   // firmware that answers "?" like the bootloader
+      Assert.Equal("Wrong echo to 'Synchronized': '0'", Assert.Throws<Exception>(() => boot.Open()).Message);
+      boot.Close();
 
       FtdiStandIn device = InBootloader();
       boot = new LPCBootLoaderD2XX("ML001234");
