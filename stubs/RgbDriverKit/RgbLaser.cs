@@ -18,6 +18,11 @@ namespace RgbDriverKit
     private static readonly string[] errorTexts = { "laser head temperature too high", "laser head temperature too low",
       "temperature sensor cable broken", "temperature sensor shortened", "laser driver temperature too high",
       "TEC controller temperature too high", "laser current too high", "fatal internal error" };
+    /// <summary>
+    /// The texts of the reply error digits 1 to 8.
+    /// </summary>
+    private static readonly string[] replyErrors = { "Invalid command", "Parameter error", "Invalid value", "Invalid code",
+      "Device locked", "Function not supported", "Communication time out", "Value not available" };
 
     private readonly string ftdiSerialNo;
     private readonly string devicePath;
@@ -245,12 +250,10 @@ namespace RgbDriverKit
       string reply = port.ReadLine();
       if (reply == "") throw new DeviceCommunicationException("No reply from device.");
       if (reply[0] == '0') return reply.Length > 2 ? reply.Substring(2) : "";
-      string[] errors = { "Invalid command", "Parameter error", "Invalid value", "Invalid code", "Device locked",
-        "Function not supported", "Communication time out", "Value not available" };
       int code = reply[0] - '1';
-      if (code < 0 || code >= errors.Length) throw new DeviceCommunicationException("Unknown error '" + reply[0] + "' when sending command '" + lastcmd + "'");
-      if (code == 6) throw new DeviceCommunicationException(errors[code] + " when sending command '" + lastcmd + "'");
-      throw new InvalidOperationException(errors[code] + " when sending command '" + lastcmd + "'");
+      if (code < 0 || code >= replyErrors.Length) throw new DeviceCommunicationException("Unknown error '" + reply[0] + "' when sending command '" + lastcmd + "'");
+      if (code == 6) throw new DeviceCommunicationException(replyErrors[code] + " when sending command '" + lastcmd + "'");
+      throw new InvalidOperationException(replyErrors[code] + " when sending command '" + lastcmd + "'");
     }
   }
 }

@@ -101,7 +101,6 @@ class Program
   {
     bool on = false;
     double setpoint = 0;
-    int channel = 1;
     string error = "0";
     return cmd =>
     {
@@ -122,7 +121,7 @@ class Program
           if (p.Length > 1 && double.TryParse(p[1], NumberStyles.Float, CultureInfo.InvariantCulture, out v) && v >= 0 && v <= 2000) setpoint = v;
           else error = "E-201: invalid value";
           return;
-        case "LAS:CHAN": channel = p.Length > 1 && p[1].StartsWith("2") ? 2 : 1; return;
+        case "LAS:CHAN":
         case "ONDELAY": return;
         default: error = "E-123: undefined command"; return;
       }
