@@ -61,6 +61,36 @@ namespace Tests
     }
 
     [Fact]
+    public void ClosingInTheCompactViewWithYesTurnsTheLaserOff()
+    {
+      Ui.FtdiDevices(Laser);
+      Ui.ForgetDevice();
+      FtdiStandIn device = FtdiStandIn.Devices[0];
+      Ui.RunProgram(Ui.OpenDevice(d => d is RgbLaser, f => false), main =>
+      {
+        Ui.Call(Ui.Field<PowerButtonControl>(main, "powerButtonControl1"), "OnClick", EventArgs.Empty);
+        Ui.Field<Button>(main, "button5").PerformClick();   // compact view
+        Assert.Equal("1", device.Registers["O"]);
+      });
+      Assert.Equal("0", device.Registers["O"]);
+      Assert.Equal("BYE", device.Log.Last());
+    }
+
+    [Fact]
+    public void LaserAtAMaximumPowerOffTheSliderGridOpens()
+    {
+      Ui.FtdiDevices("ML001235,MiniLas 520,0x04036014,d2xx,LP=12.35,P=12.35");
+      Ui.ForgetDevice();
+      Ui.RunProgram(Ui.OpenDevice(d => d is RgbLaser, f => false), main =>
+      {
+        Assert.Equal("MiniLas 520 (s/n: 1235) initialized.", Ui.Field<Label>(main, "InitStatusLabel").Text);
+        ValueSlider slider = Ui.Field<ValueSlider>(main, "outputPowerValueSlider1");
+        Assert.Equal(new[] { 12.35f, 12.35f }, new[] { slider.Value, slider.Maximum });
+        Assert.Equal("mW", slider.Unit);
+      });
+    }
+
+    [Fact]
     public void LightBoxIsFoundOpenedAndCorrected()
     {
       Ui.FtdiDevices(Box + ";" + Laser);

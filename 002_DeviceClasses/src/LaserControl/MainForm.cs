@@ -312,7 +312,7 @@ namespace LaserControl
               case DialogResult.Yes:
                 // Switching the visible button off goes through its SwitchedOnChanged handler,
                 // which is what turns the laser off.
-                powerButtonControl1.SwitchedOn = false;
+                (panelCollapsed ? powerButtonControl2 : powerButtonControl1).SwitchedOn = false;
                 break;
               default: // try again
                 return true; // form should not close

@@ -93,7 +93,8 @@ namespace LaserControl
       updating = true;
       numericUpDown.Minimum = (decimal)minimum;
       numericUpDown.Maximum = (decimal)maximum;
-      numericUpDown.Value = Math.Round((decimal)value, decimalPlaces);
+      // Rounded to the shown places, but within range when Minimum or Maximum is off that grid.
+      numericUpDown.Value = Math.Max(numericUpDown.Minimum, Math.Min(numericUpDown.Maximum, Math.Round((decimal)value, decimalPlaces)));
       trackBar.Minimum = (int)Math.Round(minimum * StepsPerUnit);
       trackBar.Maximum = (int)Math.Round(maximum * StepsPerUnit);
       trackBar.Value = Math.Max(trackBar.Minimum, Math.Min(trackBar.Maximum, (int)Math.Round(value * StepsPerUnit)));
