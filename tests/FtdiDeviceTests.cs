@@ -225,6 +225,10 @@ namespace Tests
       Assert.Equal(1234u, whole.GetItem("SerialNumber"));
       Assert.Equal(25457u, whole.GetItem("LaserDefaultTemperature"));
       Assert.Contains("[MiniLas 488 (s/n: 1234)]", File.ReadAllText(file));
+      whole.SaveToIniFile(new IniFile(file), "Laser");   // texts unset by LoadFromFile: their keys go
+      IniFile ini = new IniFile(file);
+      Assert.Equal(25457u, ini.ReadUInt("Laser", "LaserDefaultTemperature", 0));
+      Assert.DoesNotContain("PartNumber", ini.GetKeysInSection("Laser"));
     }
 
     [Fact]

@@ -256,6 +256,7 @@ namespace ScienceKit
                 case LabelPosition.Below: Ys += (float)textsize.Height * .5f; break;
                 case LabelPosition.Left: Xs -= (float)textsize.Width * .5f; break;
                 case LabelPosition.Right: Xs += (float)textsize.Width * .5f; break;
+                case LabelPosition.TopLeft: Xs += (float)textsize.Width * .5f; Ys += (float)textsize.Height * .5f; break;
             }
             // Rotated labels return early and are not recorded, so they never take part in
             // collision checks.

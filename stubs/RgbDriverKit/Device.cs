@@ -93,7 +93,7 @@ namespace RgbDriverKit
   /// <summary>
   /// Indexes LightIntensityUnitString.
   /// </summary>
-  public enum LightIntensityUnits { W, mW, muW, quanta_per_s, V, mA, Percent }
+  public enum LightIntensityUnits { W, mW, muW, quanta_per_s, V, mA }
 
   public abstract class LightSource : Device
   {
@@ -113,7 +113,7 @@ namespace RgbDriverKit
 
   public abstract class AdjustableLightSource : LightSource
   {
-    public static readonly string[] LightIntensityUnitString = { "W", "mW", "µW", "quanta/s", "V", "mA", "%" };
+    public static readonly string[] LightIntensityUnitString = { "W", "mW", "µW", "quanta/s", "V", "mA" };
 
     public event EventHandler OutputPowerChanged;
 

@@ -72,7 +72,9 @@ namespace RgbDriverKit
       string file = Environment.GetEnvironmentVariable("SIMULATED_LASER_POWER_FILE");
       if (string.IsNullOrEmpty(file)) return;
       float watts = enabled ? EmittedPower(uncorrectedOutputPower) / 1000f : 0;
-      File.WriteAllText(file, watts.ToString("R", CultureInfo.InvariantCulture));
+      // Written beside it and renamed into place, so that a reader sees the old or the new value.
+      File.WriteAllText(file + ".new", watts.ToString("R", CultureInfo.InvariantCulture));
+      if (File.Exists(file)) File.Replace(file + ".new", file, null); else File.Move(file + ".new", file);
     }
 
     public override bool Enabled

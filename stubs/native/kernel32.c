@@ -1,6 +1,7 @@
 /* Stand-in for Windows' kernel32.dll: WritePrivateProfileString, writing INI files as Windows
- * does (a new file, a new section at the end, a key replaced in place, other lines kept). Built
- * with gcc as libkernel32.so beside the assemblies, where Mono finds it for DllImport("kernel32").
+ * does (a new file, a new section at the end, a key replaced in place or removed by a null value,
+ * other lines kept). Built with gcc as libkernel32.so beside the assemblies, where Mono finds it
+ * for DllImport("kernel32").
  */
 #include <stdio.h>
 #include <stdlib.h>
@@ -17,13 +18,14 @@ static char *trim(char *s)
   return s;
 }
 
-/* Sets key=val in [section] of file; section and key names compare without case. */
+/* Sets key=val in [section] of file, or removes the key when val is null; section and key names
+ * compare without case. */
 int WritePrivateProfileString(const char *section, const char *key, const char *val, const char *file)
 {
   char **lines = NULL, buf[4096], copy[4096], *t, *mark;
   int n = 0, i, in_section = 0, done = 0;
   FILE *f;
-  if (section == NULL || key == NULL || val == NULL) return 0;
+  if (section == NULL || key == NULL) return 0;
   if ((f = fopen(file, "r")) != NULL)
   {
     while (fgets(buf, sizeof buf, f))
@@ -34,6 +36,7 @@ int WritePrivateProfileString(const char *section, const char *key, const char *
     }
     fclose(f);
   }
+  else if (val == NULL) return 1;   /* no file: no key to remove */
   if ((f = fopen(file, "w")) == NULL) return 0;
   for (i = 0; i < n; i++)
   {
@@ -43,7 +46,7 @@ int WritePrivateProfileString(const char *section, const char *key, const char *
     if (t[0] == '[' && (mark = strchr(t, ']')) != NULL)
     {
       /* the key was not in its section: it goes at the section's end */
-      if (in_section && !done) { fprintf(f, "%s=%s\n", key, val); done = 1; }
+      if (in_section && !done && val != NULL) { fprintf(f, "%s=%s\n", key, val); done = 1; }
       *mark = 0;
       in_section = strcasecmp(trim(t + 1), section) == 0;
     }
@@ -52,7 +55,7 @@ int WritePrivateProfileString(const char *section, const char *key, const char *
       *mark = 0;
       if (strcasecmp(trim(t), key) == 0)
       {
-        fprintf(f, "%s=%s\n", trim(t), val);   /* the key keeps its spelling */
+        if (val != NULL) fprintf(f, "%s=%s\n", trim(t), val);   /* the key keeps its spelling */
         done = 1;
         continue;
       }
@@ -60,7 +63,7 @@ int WritePrivateProfileString(const char *section, const char *key, const char *
     fprintf(f, "%s\n", lines[i]);
     free(lines[i]);
   }
-  if (!done)
+  if (!done && val != NULL)
   {
     if (!in_section) fprintf(f, "[%s]\n", section);
     fprintf(f, "%s=%s\n", key, val);
