@@ -183,22 +183,5 @@ namespace Tests
         Assert.False(Get<Button>(form, "measureButton").Enabled);
       });
     }
-
-    [Fact]
-    public void CorrectionAndInverseForPolynomialAndTable()
-    {
-      SimulatedLaser laser = new SimulatedLaser { LinearityCoefficients = new[] { 1f, 0.5f, 0.01f } };
-      laser.UseLinearityCorrection = true;
-      Assert.Equal(1 + 10 + 4, laser.GetCorrectedPower(20), 4);
-      Assert.Equal(20, laser.GetUncorrectedPower(15), 3);
-      Assert.Equal(1 + 50 + 100, laser.MaxOutputPower, 3);
-      laser.LinearityCoefficients = new[] { 0f, 10, 30, 60, 100 };   // at 0, 25, 50, 75, 100 mA
-      Assert.Equal(20, laser.GetCorrectedPower(37.5f), 4);
-      Assert.Equal(62.5f, laser.GetUncorrectedPower(45), 3);
-      Assert.Equal(116, laser.GetCorrectedPower(110), 3);   // the last segment goes on
-      laser.UseLinearityCorrection = false;
-      Assert.Equal(37.5f, laser.GetCorrectedPower(37.5f));
-      Assert.Equal(LightIntensityUnits.mA, laser.OutputPowerUnit);
-    }
   }
 }

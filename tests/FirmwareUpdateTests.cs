@@ -109,6 +109,21 @@ namespace Tests
     }
 
     [Fact]
+    public void BootloaderWritesAnImageAndPadsItsLastBlock()
+    {
+      byte[] image = new byte[2500];   // two whole blocks of 1 kB and a short one
+      for (int i = 0; i < image.Length; i++) image[i] = (byte)(i * 7 + i / 256);
+      FtdiStandIn device = InBootloader();
+      LPCBootLoaderD2XX boot = new LPCBootLoaderD2XX("ML001234");
+      boot.Open();
+      boot.ProgramFlash(image, null);
+      boot.Close();
+      Assert.Equal(image, device.Flash.Take(image.Length));
+      Assert.Equal(Enumerable.Repeat((byte)0xff, 3 * 1024 - image.Length), device.Flash.Skip(image.Length).Take(3 * 1024 - image.Length));
+      Assert.False(device.InBootloader);
+    }
+
+    [Fact]
     public void BootloaderErrorPaths()
     {
       Ui.FtdiDevices("ML001234,MiniLas 488,0x04036014,d2xx");

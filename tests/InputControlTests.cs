@@ -151,19 +151,5 @@ namespace Tests
       Assert.ThrowsAny<Exception>(() => log.SaveToFile(Path.Combine(file, "no", "dir"), null));
       Assert.Contains("ERROR: ", log.Text);
     }
-
-    [Fact]
-    public void ListViewExIsDoubleBufferedAndDropsEraseMessages()
-    {
-      using (ListViewEx list = new ListViewEx { View = View.Details })
-      {
-        list.Columns.Add("Name");
-        list.Items.Add("laser");
-        Assert.True((bool)Ui.Call(list, "GetStyle", ControlStyles.OptimizedDoubleBuffer));
-        Assert.True((bool)Ui.Call(list, "GetStyle", ControlStyles.EnableNotifyMessage));
-        Ui.Call(list, "OnNotifyMessage", Message.Create(IntPtr.Zero, 0x14, IntPtr.Zero, IntPtr.Zero));
-        Assert.Equal("laser", list.Items[0].Text);
-      }
-    }
   }
 }

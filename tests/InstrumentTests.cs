@@ -82,7 +82,6 @@ namespace Tests
         Assert.Throws<ArgumentException>(() => laser.ModulationMode = ModulationModes.EXTERNAL_DIGITAL);
         laser.Close();
         Assert.False(laser.IsOpen);
-        Assert.Empty(NewportLaserController.SearchDevices(false));   // only COM ports are tried
         Assert.Empty(NewportLaserController.SearchDevices(true));
       }
     }

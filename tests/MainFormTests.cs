@@ -51,11 +51,13 @@ namespace Tests
     [Fact]
     public void AboutBoxShowsOnlyOnFirstStart()
     {
-      Settings.Default.FirstProgramStart = false;
+      Settings.Default.FirstProgramStart = true;
       int abouts = 0;
-      Ui.RunProgram(Ui.OpenSimulatedLaser(f => false), main => { });
-      Ui.RunProgram(f => { if (f is AboutBox1) abouts++; return Ui.OpenSimulatedLaser(g => false)(f); }, main => { });
-      Assert.Equal(0, abouts);
+      Func<Form, bool> counting = f => { if (f is AboutBox1) abouts++; return Ui.OpenSimulatedLaser(g => false)(f); };
+      Ui.RunProgram(counting, main => { });
+      Assert.Equal(1, abouts);
+      Ui.RunProgram(counting, main => { });
+      Assert.Equal(1, abouts);
     }
 
     [Fact]

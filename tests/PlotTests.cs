@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Text;
 using System.Windows.Forms;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
 using ScienceKit;
 using Xunit;
 
@@ -16,12 +19,21 @@ namespace Tests
   {
     public float[] Ticks(float min, float max, bool log, float pixelWidth) { return GetAxisTicks(min, max, log, pixelWidth); }
     public float LabelTop(int i) { return labelsTop[i]; }
+    public float LabelLeft(int i) { return labelsLeft[i]; }
     public int Labels { get { return labelsCount; } }
     public void Mouse(string what, int x, int y)
     {
       MouseEventArgs e = new MouseEventArgs(MouseButtons.Left, 1, x, y, 0);
       if (what == "down") OnMouseDown(e); else if (what == "move") OnMouseMove(e); else OnMouseUp(e);
     }
+  }
+
+  /// <summary>
+  /// Reaches the label boxes that the PDF export records.
+  /// </summary>
+  class OpenPdfDiagram : DiagramControlPDF
+  {
+    public PointF LabelCorner(int i) { return new PointF(labelsLeft[i], labelsTop[i]); }
   }
 
   public class PlotTests
@@ -108,11 +120,13 @@ namespace Tests
       d.DrawLabel(Brushes.Black, 100, 50, 0, 0, LabelPosition.Centered, LabelOrientation.HorizontalCollMoveDown, "second");
       d.DrawLabel(Brushes.Black, 100, 50, 0, 0, LabelPosition.Centered, LabelOrientation.HorizontalCollMoveUp, "third");
       d.DrawLabel(Brushes.Black, 100, 50, 0, 0, LabelPosition.Centered, LabelOrientation.Standard, "fourth");
-      d.DrawLabel(Brushes.Black, 100, 50, 0, 0, LabelPosition.TopLeft, LabelOrientation.VerticalUp, "vertical");
-      Assert.Equal(4, d.Labels);
+      d.DrawLabel(Brushes.Black, 100, 50, 0, 0, LabelPosition.TopLeft, LabelOrientation.Standard, "fifth");
+      d.DrawLabel(Brushes.Black, 100, 50, 0, 0, LabelPosition.Centered, LabelOrientation.VerticalUp, "vertical");
+      Assert.Equal(5, d.Labels);
       Assert.True(d.LabelTop(1) > d.LabelTop(0));
       Assert.True(d.LabelTop(2) < d.LabelTop(0));
       Assert.Equal(d.LabelTop(0), d.LabelTop(3));
+      Assert.True(d.LabelTop(4) > d.LabelTop(3) && d.LabelLeft(4) > d.LabelLeft(3));   // TopLeft: moved right and down
     }
 
     [Fact]
@@ -157,17 +171,21 @@ namespace Tests
     public void DiagramExportsToPdf()
     {
       string file = Path.Combine(Ui.NewTempDir(), "diagram.pdf");
-      DiagramControlPDF d = new DiagramControlPDF { MinX = 0, MaxX = 10, MinY = 0, MaxY = 100, AxisLabelX = "Current [mA]", AxisLabelY = "Power [mW]" };
+      OpenPdfDiagram d = new OpenPdfDiagram { MinX = 0, MaxX = 10, MinY = 0, MaxY = 100, AxisLabelX = "Current [mA]", AxisLabelY = "Power [mW]" };
       d.Start();
       d.DrawGrid();
       d.DrawAxes();
       d.DrawLinesFromArray(Pens.Red, new[] { 0f, 5, 10 }, new[] { 0f, 30, 90 }, 0, 3, CurveStyle.PointsAndLines);
-      d.DrawLabel(Brushes.Blue, 5, 30, 0, 0, LabelPosition.Right, LabelOrientation.Horizontal, "measured");
+      d.DrawLabel(Brushes.Blue, 5, 30, 0, 0, LabelPosition.Centered, LabelOrientation.Horizontal, "measured");
+      d.DrawLabel(Brushes.Blue, 5, 30, 0, 0, LabelPosition.TopLeft, LabelOrientation.Horizontal, "fit");
       d.FinishPDF(file);
-      string text = File.ReadAllText(file);
-      Assert.StartsWith("%PDF-", text);
-      Assert.Contains("%%EOF", text);
-      Assert.True(new FileInfo(file).Length > 1000);
+      Assert.True(d.LabelCorner(1).X > d.LabelCorner(0).X && d.LabelCorner(1).Y > d.LabelCorner(0).Y);   // TopLeft as on screen
+      PdfDocument pdf = PdfReader.Open(file, PdfDocumentOpenMode.Import);
+      string content = Encoding.ASCII.GetString(pdf.Pages[0].Contents.CreateSingleContent().Stream.UnfilteredValue);
+      Assert.Matches(@"\sl\s+S\s", content);    // lines: axis ticks and the curve
+      Assert.Matches(@"\sre\s+S\s", content);   // the plot frame
+      Assert.Matches(@"\sre\s+f\s", content);   // filled: margins and points
+      Assert.Matches(@"\sTj\s", content);        // text
     }
 
     [Fact]

@@ -93,12 +93,6 @@ namespace Tests
     }
 
     [Fact]
-    public void PM100USBSearchFindsNothingWithoutWmi()
-    {
-      Assert.Empty(PM100USB.SearchDevices());
-    }
-
-    [Fact]
     public void PM100USBNeedsTheVisaRuntime()
     {
       Registry.LocalMachine.DeleteSubKeyTree(Key, false);

@@ -85,6 +85,7 @@ namespace RgbDriverKit
     private int ispState;                 // 0: waits for "?", 1: for "Synchronized", 2: for the frequency, 3: commands
     private uint writeAddress;
     private int dataRemaining, blockStart, blockLength;
+    private bool unlocked, prepared;      // erase and copy need the unlock, and a prepare before each
 
     public FtdiStandIn(string serialNumber, string description, uint id, bool winUsb)
     {
@@ -156,6 +157,7 @@ namespace RgbDriverKit
         output.Enqueue("0");
         InBootloader = true;
         ispState = 0;
+        unlocked = prepared = false;
         return;
       }
       if (line.EndsWith("?", StringComparison.Ordinal))
@@ -217,9 +219,11 @@ namespace RgbDriverKit
         uint[] n = a.Skip(1).Select(s => uint.Parse(s == "T" || s == "A" ? "0" : s, CultureInfo.InvariantCulture)).ToArray();
         switch (a[0])
         {
-          case "U": output.Enqueue(n[0] == 23130 ? "0" : "4"); break;   // 4: invalid code
-          case "P": output.Enqueue("0"); break;
+          case "U": unlocked = n[0] == 23130; output.Enqueue(unlocked ? "0" : "4"); break;   // 4: invalid code
+          case "P": prepared = true; output.Enqueue("0"); break;
           case "E":
+            if (!unlocked || !prepared) { output.Enqueue(unlocked ? "9" : "15"); break; }   // not prepared, locked
+            prepared = false;
             for (uint s = n[0]; s <= n[1]; s++)
               for (int i = 0; i < SectorSize(s); i++) Flash[SectorStart(s) + i] = 0xff;
             output.Enqueue("0");
@@ -230,6 +234,8 @@ namespace RgbDriverKit
             output.Enqueue("0");
             break;
           case "C":
+            if (!unlocked || !prepared) { output.Enqueue(unlocked ? "9" : "15"); break; }
+            prepared = false;
             Array.Copy(ram, n[1] - RamBase, Flash, n[0], n[2]);
             output.Enqueue("0");
             break;
