@@ -18,16 +18,7 @@ namespace LaserControl
 
     public DeviceInformationForm()
     {
-      Text = "Device Information";
-      ClientSize = new Size(440, 300);
-      FormBorderStyle = FormBorderStyle.FixedDialog;
-      MaximizeBox = MinimizeBox = ShowInTaskbar = false;
-      StartPosition = FormStartPosition.CenterParent;
-      pictureBox = new PictureBox { Location = new Point(12, 12), Size = new Size(120, 90), SizeMode = PictureBoxSizeMode.CenterImage };
-      infoTextBox = new TextBox { Location = new Point(144, 12), Size = new Size(284, 240), Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
-      okButton = new Button { Text = "OK", Location = new Point(353, 264), Size = new Size(75, 23), DialogResult = DialogResult.OK };
-      Controls.AddRange(new Control[] { pictureBox, infoTextBox, okButton });
-      AcceptButton = CancelButton = okButton;
+      InitializeComponent();
     }
 
     public LightSource Lightsource
@@ -85,6 +76,55 @@ namespace LaserControl
       Bitmap picture = new Bitmap(width, width * 3 / 4);
       using (Graphics g = Graphics.FromImage(picture)) g.Clear(Color.WhiteSmoke);
       return picture;
+    }
+
+    private void InitializeComponent()
+    {
+      this.pictureBox = new System.Windows.Forms.PictureBox();
+      this.infoTextBox = new System.Windows.Forms.TextBox();
+      this.okButton = new System.Windows.Forms.Button();
+      this.SuspendLayout();
+      // 
+      // pictureBox
+      // 
+      this.pictureBox.Location = new System.Drawing.Point(12, 12);
+      this.pictureBox.Name = "pictureBox";
+      this.pictureBox.Size = new System.Drawing.Size(120, 90);
+      this.pictureBox.SizeMode = System.Windows.Forms.PictureBoxSizeMode.CenterImage;
+      // 
+      // infoTextBox
+      // 
+      this.infoTextBox.Location = new System.Drawing.Point(144, 12);
+      this.infoTextBox.Multiline = true;
+      this.infoTextBox.Name = "infoTextBox";
+      this.infoTextBox.ReadOnly = true;
+      this.infoTextBox.ScrollBars = System.Windows.Forms.ScrollBars.Vertical;
+      this.infoTextBox.Size = new System.Drawing.Size(284, 240);
+      // 
+      // okButton
+      // 
+      this.okButton.DialogResult = System.Windows.Forms.DialogResult.OK;
+      this.okButton.Location = new System.Drawing.Point(353, 264);
+      this.okButton.Name = "okButton";
+      this.okButton.Size = new System.Drawing.Size(75, 23);
+      this.okButton.Text = "OK";
+      // 
+      // DeviceInformationForm
+      // 
+      this.AcceptButton = this.okButton;
+      this.CancelButton = this.okButton;
+      this.ClientSize = new System.Drawing.Size(440, 300);
+      this.Controls.Add(this.pictureBox);
+      this.Controls.Add(this.infoTextBox);
+      this.Controls.Add(this.okButton);
+      this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
+      this.MaximizeBox = false;
+      this.MinimizeBox = false;
+      this.Name = "DeviceInformationForm";
+      this.ShowInTaskbar = false;
+      this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
+      this.Text = "Device Information";
+      this.ResumeLayout(false);
     }
   }
 }

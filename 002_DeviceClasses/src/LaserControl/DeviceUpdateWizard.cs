@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 using DeviceSupport;
@@ -40,20 +39,8 @@ namespace LaserControl
 
     public DeviceUpdateWizard(LightSource Device, bool ShiftHeld)
     {
+      InitializeComponent();
       device = Device;
-      Text = "Firmware Update";
-      ClientSize = new Size(420, 300);
-      FormBorderStyle = FormBorderStyle.FixedDialog;
-      MaximizeBox = MinimizeBox = ShowInTaskbar = false;
-      StartPosition = FormStartPosition.CenterParent;
-      infoLabel = new Label { Location = new Point(12, 12), Size = new Size(396, 60) };
-      progressBar = new ProgressBar { Location = new Point(12, 80), Size = new Size(396, 20) };
-      logTextBox = new TextBox { Location = new Point(12, 108), Size = new Size(396, 150), Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
-      startButton = new Button { Text = "Update", Location = new Point(252, 266), Size = new Size(75, 23) };
-      closeButton = new Button { Text = "Close", Location = new Point(333, 266), Size = new Size(75, 23), DialogResult = DialogResult.Cancel };
-      startButton.Click += startButton_Click;
-      Controls.AddRange(new Control[] { infoLabel, progressBar, logTextBox, startButton, closeButton });
-      CancelButton = closeButton;
 
       RgbLaser laser = Device as RgbLaser;
       string[] family;
@@ -98,7 +85,7 @@ namespace LaserControl
         {
           bootloader.Open();
           Log("Writing " + image.Length + " bytes ...");
-          bootloader.ProgramFlash(image, percent => { progressBar.Value = percent; Application.DoEvents(); });
+          bootloader.ProgramFlash(image, new Action<int>(this.bootloader_Progress));
         }
         finally
         {
@@ -116,6 +103,77 @@ namespace LaserControl
       }
       Cursor.Current = Cursors.Default;
       closeButton.Enabled = true;
+    }
+
+    private void bootloader_Progress(int percent)
+    {
+      progressBar.Value = percent;
+      Application.DoEvents();
+    }
+
+    private void InitializeComponent()
+    {
+      this.infoLabel = new System.Windows.Forms.Label();
+      this.progressBar = new System.Windows.Forms.ProgressBar();
+      this.logTextBox = new System.Windows.Forms.TextBox();
+      this.startButton = new System.Windows.Forms.Button();
+      this.closeButton = new System.Windows.Forms.Button();
+      this.SuspendLayout();
+      // 
+      // infoLabel
+      // 
+      this.infoLabel.Location = new System.Drawing.Point(12, 12);
+      this.infoLabel.Name = "infoLabel";
+      this.infoLabel.Size = new System.Drawing.Size(396, 60);
+      // 
+      // progressBar
+      // 
+      this.progressBar.Location = new System.Drawing.Point(12, 80);
+      this.progressBar.Name = "progressBar";
+      this.progressBar.Size = new System.Drawing.Size(396, 20);
+      // 
+      // logTextBox
+      // 
+      this.logTextBox.Location = new System.Drawing.Point(12, 108);
+      this.logTextBox.Multiline = true;
+      this.logTextBox.Name = "logTextBox";
+      this.logTextBox.ReadOnly = true;
+      this.logTextBox.ScrollBars = System.Windows.Forms.ScrollBars.Vertical;
+      this.logTextBox.Size = new System.Drawing.Size(396, 150);
+      // 
+      // startButton
+      // 
+      this.startButton.Location = new System.Drawing.Point(252, 266);
+      this.startButton.Name = "startButton";
+      this.startButton.Size = new System.Drawing.Size(75, 23);
+      this.startButton.Text = "Update";
+      this.startButton.Click += new System.EventHandler(this.startButton_Click);
+      // 
+      // closeButton
+      // 
+      this.closeButton.DialogResult = System.Windows.Forms.DialogResult.Cancel;
+      this.closeButton.Location = new System.Drawing.Point(333, 266);
+      this.closeButton.Name = "closeButton";
+      this.closeButton.Size = new System.Drawing.Size(75, 23);
+      this.closeButton.Text = "Close";
+      // 
+      // DeviceUpdateWizard
+      // 
+      this.CancelButton = this.closeButton;
+      this.ClientSize = new System.Drawing.Size(420, 300);
+      this.Controls.Add(this.infoLabel);
+      this.Controls.Add(this.progressBar);
+      this.Controls.Add(this.logTextBox);
+      this.Controls.Add(this.startButton);
+      this.Controls.Add(this.closeButton);
+      this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
+      this.MaximizeBox = false;
+      this.MinimizeBox = false;
+      this.Name = "DeviceUpdateWizard";
+      this.ShowInTaskbar = false;
+      this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
+      this.Text = "Firmware Update";
+      this.ResumeLayout(false);
     }
   }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using System.Windows.Forms;
 
 namespace LaserControl
@@ -22,14 +21,7 @@ namespace LaserControl
 
     public ValueSlider()
     {
-      nameLabel = new Label { AutoSize = false, TextAlign = ContentAlignment.MiddleRight };
-      trackBar = new TrackBar { AutoSize = false, TickStyle = TickStyle.None };
-      numericUpDown = new NumericUpDown();
-      unitLabel = new Label { AutoSize = false, TextAlign = ContentAlignment.MiddleLeft };
-      Size = new Size(427, 21);
-      Controls.AddRange(new Control[] { nameLabel, trackBar, numericUpDown, unitLabel });
-      trackBar.Scroll += (s, e) => SetValue(trackBar.Value / StepsPerUnit, true);
-      numericUpDown.ValueChanged += (s, e) => { if (!updating) SetValue((float)numericUpDown.Value, true); };
+      InitializeComponent();
     }
 
     /// <summary>
@@ -100,6 +92,57 @@ namespace LaserControl
       trackBar.Value = Math.Max(trackBar.Minimum, Math.Min(trackBar.Maximum, (int)Math.Round(value * StepsPerUnit)));
       trackBar.LargeChange = Math.Max(1, (trackBar.Maximum - trackBar.Minimum) / 10);
       updating = false;
+    }
+
+    private void trackBar_Scroll(object sender, EventArgs e)
+    {
+      SetValue(trackBar.Value / StepsPerUnit, true);
+    }
+
+    private void numericUpDown_ValueChanged(object sender, EventArgs e)
+    {
+      if (!updating) SetValue((float)numericUpDown.Value, true);
+    }
+
+    private void InitializeComponent()
+    {
+      this.nameLabel = new System.Windows.Forms.Label();
+      this.trackBar = new System.Windows.Forms.TrackBar();
+      this.numericUpDown = new System.Windows.Forms.NumericUpDown();
+      this.unitLabel = new System.Windows.Forms.Label();
+      this.SuspendLayout();
+      // 
+      // nameLabel
+      // 
+      this.nameLabel.Name = "nameLabel";
+      this.nameLabel.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
+      // 
+      // trackBar
+      // 
+      this.trackBar.AutoSize = false;
+      this.trackBar.Name = "trackBar";
+      this.trackBar.TickStyle = System.Windows.Forms.TickStyle.None;
+      this.trackBar.Scroll += new System.EventHandler(this.trackBar_Scroll);
+      // 
+      // numericUpDown
+      // 
+      this.numericUpDown.Name = "numericUpDown";
+      this.numericUpDown.ValueChanged += new System.EventHandler(this.numericUpDown_ValueChanged);
+      // 
+      // unitLabel
+      // 
+      this.unitLabel.Name = "unitLabel";
+      this.unitLabel.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
+      // 
+      // ValueSlider
+      // 
+      this.Controls.Add(this.nameLabel);
+      this.Controls.Add(this.trackBar);
+      this.Controls.Add(this.numericUpDown);
+      this.Controls.Add(this.unitLabel);
+      this.Name = "ValueSlider";
+      this.Size = new System.Drawing.Size(427, 21);
+      this.ResumeLayout(false);
     }
   }
 }
