@@ -85,7 +85,7 @@ namespace RgbDriverKit
     private int ispState;                 // 0: waits for "?", 1: for "Synchronized", 2: for the frequency, 3: commands
     private uint writeAddress;
     private int dataRemaining, blockStart, blockLength;
-    private bool unlocked, prepared;      // erase and copy need the unlock, and a prepare before each
+    private bool unlocked, prepared;
 
     public FtdiStandIn(string serialNumber, string description, uint id, bool winUsb)
     {
@@ -222,8 +222,7 @@ namespace RgbDriverKit
           case "U": unlocked = n[0] == 23130; output.Enqueue(unlocked ? "0" : "4"); break;   // 4: invalid code
           case "P": prepared = true; output.Enqueue("0"); break;
           case "E":
-            if (!unlocked || !prepared) { output.Enqueue(unlocked ? "9" : "15"); break; }   // not prepared, locked
-            prepared = false;
+            if (!TakePrepare()) break;
             for (uint s = n[0]; s <= n[1]; s++)
               for (int i = 0; i < SectorSize(s); i++) Flash[SectorStart(s) + i] = 0xff;
             output.Enqueue("0");
@@ -234,8 +233,7 @@ namespace RgbDriverKit
             output.Enqueue("0");
             break;
           case "C":
-            if (!unlocked || !prepared) { output.Enqueue(unlocked ? "9" : "15"); break; }
-            prepared = false;
+            if (!TakePrepare()) break;
             Array.Copy(ram, n[1] - RamBase, Flash, n[0], n[2]);
             output.Enqueue("0");
             break;
@@ -250,6 +248,17 @@ namespace RgbDriverKit
       {
         output.Enqueue("2");   // parameter error
       }
+    }
+
+    /// <summary>
+    /// Erase and copy need the unlock and use up the prepare before them; otherwise status 15
+    /// (locked) or 9 (not prepared) is sent.
+    /// </summary>
+    private bool TakePrepare()
+    {
+      if (unlocked && prepared) { prepared = false; return true; }
+      output.Enqueue(unlocked ? "9" : "15");
+      return false;
     }
 
     /// <summary>

@@ -73,8 +73,9 @@ namespace RgbDriverKit
       if (string.IsNullOrEmpty(file)) return;
       float watts = enabled ? EmittedPower(uncorrectedOutputPower) / 1000f : 0;
       // Written beside it and renamed into place, so that a reader sees the old or the new value.
-      File.WriteAllText(file + ".new", watts.ToString("R", CultureInfo.InvariantCulture));
-      if (File.Exists(file)) File.Replace(file + ".new", file, null); else File.Move(file + ".new", file);
+      string next = file + ".new";
+      File.WriteAllText(next, watts.ToString("R", CultureInfo.InvariantCulture));
+      if (File.Exists(file)) File.Replace(next, file, null); else File.Move(next, file);
     }
 
     public override bool Enabled
