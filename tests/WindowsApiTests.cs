@@ -104,15 +104,27 @@ namespace Tests
     }
 
     [Fact]
-    public void DriveToolsFindNoVolumeAndRefuseToFormatHere()
+    public void DriveToolsReadIdsEjectAndRefuseToFormatHere()
     {
-      string vendor, product, serial;
-      Assert.False(DriveTools.EjectDrive('Q'));
-      Assert.False(DriveTools.GetScsiDeviceIDs('Q', out vendor, out product, out serial));
-      Assert.Equal("", vendor + product + serial);
-      string output;
-      Exception ex = Assert.Throws<Exception>(() => DriveTools.FormatDriveFat('Q', true, "LABEL", out output));
-      Assert.Equal("Formatting is only supported for Windows NT and later.", ex.Message);
+      Environment.SetEnvironmentVariable("VOLUME_STANDIN", "E,ACME,USB Stick,4C5300012345");
+      try
+      {
+        string vendor, product, serial;
+        Assert.True(DriveTools.GetScsiDeviceIDs('E', out vendor, out product, out serial));
+        Assert.Equal(new[] { "ACME", "USB Stick", "4C5300012345" }, new[] { vendor, product, serial });
+        Assert.True(DriveTools.EjectDrive('E'));
+        Assert.False(DriveTools.GetScsiDeviceIDs('E', out vendor, out product, out serial));
+        Assert.False(DriveTools.EjectDrive('Q'));
+        Assert.False(DriveTools.GetScsiDeviceIDs('Q', out vendor, out product, out serial));
+        Assert.Equal("", vendor + product + serial);
+        string output;
+        Exception ex = Assert.Throws<Exception>(() => DriveTools.FormatDriveFat('E', true, "LABEL", out output));
+        Assert.Equal("Formatting is only supported for Windows NT and later.", ex.Message);
+      }
+      finally
+      {
+        Environment.SetEnvironmentVariable("VOLUME_STANDIN", null);
+      }
     }
 
     static void RemovalMessage(MainForm main)

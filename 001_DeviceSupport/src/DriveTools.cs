@@ -57,13 +57,14 @@ namespace DeviceSupport
             Marshal.StructureToPtr(Query, QueryBuffer, false);
 
             Win32.STORAGE_DEVICE_DESCRIPTOR Descriptor = new Win32.STORAGE_DEVICE_DESCRIPTOR();
-            // The buffer holds only the fixed descriptor, so the vendor, product and serial
-            // strings at their offsets may lie past its end if the device returns more data.
-            IntPtr OutBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(Descriptor));
+            // The buffer holds the fixed descriptor and the vendor, product and serial strings
+            // that follow it.
+            const int OutBufferSize = 1024;
+            IntPtr OutBuffer = Marshal.AllocHGlobal(OutBufferSize);
             try
             {
                 if (!Win32.DeviceIoControl(Drive, Win32.IOCTL_STORAGE_QUERY_PROPERTY, QueryBuffer, (uint)Marshal.SizeOf(Query),
-                    OutBuffer, (uint)Marshal.SizeOf(Descriptor), ref BytesReturned, IntPtr.Zero))
+                    OutBuffer, OutBufferSize, ref BytesReturned, IntPtr.Zero))
                     return false;
                 Descriptor = (Win32.STORAGE_DEVICE_DESCRIPTOR)Marshal.PtrToStructure(OutBuffer, typeof(Win32.STORAGE_DEVICE_DESCRIPTOR));
                 // Each offset is relative to the start of the returned buffer; the strings are
