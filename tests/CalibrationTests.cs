@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using LaserControl;
+using Microsoft.Win32;
 using RgbDriverKit;
 using ScienceKit;
 using Xunit;
@@ -170,6 +171,38 @@ namespace Tests
         return Ui.Click(f, "OK");
       });
       Assert.Equal(new[] { "Zero adjustment is not supported for this powermeter" }, messages);
+    }
+
+    [Fact]
+    public void AttachedPM100USBIsPreferredZeroedAndAveragesTheSweep()
+    {
+      const string key = @"Software\National Instruments\NI-VISA", resource = "USB0::0x1313::0x8072::P2005555::INSTR";
+      using (RegistryKey visa = Registry.LocalMachine.CreateSubKey(key)) visa.SetValue("InstDir", AppDomain.CurrentDomain.BaseDirectory);
+      Environment.SetEnvironmentVariable("VISA_STANDIN", "ASRL1::INSTR;" + resource);
+      dynamic pm100 = PowermeterTests.Meter(resource);
+      pm100.DarkPower = 0.0005;
+      try
+      {
+        Calibrate((form, l) =>
+        {
+          Click(form, "OpenPowermeterButton");
+          Assert.Equal("PM100USB is ready.", Get<Label>(form, "PowermeterInitStatusLabel").Text);
+          Assert.Equal("Range: 50 mW", Get<Label>(form, "powermeterRangeLabel").Text);
+          Assert.Equal("P = 500 µW   (1.00 %)", Get<Label>(form, "PowermeterLabel").Text);
+          Click(form, "zeroAdjustButton");   // a box would be unexpected
+          Sweep(form, l, 50);
+          Assert.Equal(new[] { 0f, 50, 100 }, Get<List<float>>(form, "laserPower"));
+          Assert.Equal(SimulatedLaser.EmittedPower(50), Get<List<float>>(form, "measuredPower")[1], 3);
+          Assert.Equal(0, Get<List<float>>(form, "measuredPower")[0], 3);
+        });
+        Assert.Equal(1000, pm100.Averaging);
+      }
+      finally
+      {
+        pm100.DarkPower = 0.0;
+        Environment.SetEnvironmentVariable("VISA_STANDIN", null);
+        Registry.LocalMachine.DeleteSubKeyTree(key, false);
+      }
     }
 
     [Fact]

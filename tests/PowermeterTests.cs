@@ -31,13 +31,13 @@ namespace Tests
     /// <summary>
     /// The stand-in's meter behind the resource, as PM100USB loads it.
     /// </summary>
-    dynamic Meter()
+    internal static dynamic Meter(string resource = Resource)
     {
-      Assembly visa = Assembly.LoadFile(Path.Combine(instDir, @"VisaCom64", "Primary Interop Assemblies", "Ivi.Visa.Interop.dll"));
+      Assembly visa = Assembly.LoadFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"VisaCom64", "Primary Interop Assemblies", "Ivi.Visa.Interop.dll"));
       Type manager = visa.GetType("Ivi.Visa.Interop.ResourceManagerClass");
-      manager.GetMethod("Open").Invoke(Activator.CreateInstance(manager), new object[] { Resource, 0, 0, "" });
+      manager.GetMethod("Open").Invoke(Activator.CreateInstance(manager), new object[] { resource, 0, 0, "" });
       object instruments = manager.GetField("Instruments").GetValue(null);
-      return instruments.GetType().GetProperty("Item").GetValue(instruments, new object[] { Resource });
+      return instruments.GetType().GetProperty("Item").GetValue(instruments, new object[] { resource });
     }
 
     [Fact]

@@ -1,13 +1,15 @@
 // Stand-in for NI-VISA's COM interop assembly Ivi.Visa.Interop, with the members that PM100USB
-// reaches by reflection. Each resource is a Thorlabs PM100USB power meter played from its own
-// state: it answers the SCPI that PM100USB sends and keeps an error queue. Its power reading is
-// the power that SimulatedLaser emits (the file named by SIMULATED_LASER_POWER_FILE), else 0.
-// PM100USB finds this assembly below the folder that Mono's registry gives as NI-VISA's InstDir.
+// reaches by reflection. The attached instruments are the VISA resources named in the environment
+// variable VISA_STANDIN, separated by ';'. Each resource is a Thorlabs PM100USB power meter played
+// from its own state: it answers the SCPI that PM100USB sends and keeps an error queue. Its power
+// reading is the power that SimulatedLaser emits (the file named by SIMULATED_LASER_POWER_FILE),
+// else 0, plus its dark power until a zero adjustment. PM100USB finds this assembly below the
+// folder that Mono's registry gives as NI-VISA's InstDir.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace Ivi.Visa.Interop
 {
@@ -26,9 +28,26 @@ namespace Ivi.Visa.Interop
     /// </summary>
     public static Dictionary<string, PowerMeter> Instruments = new Dictionary<string, PowerMeter>();
 
+    /// <summary>
+    /// The resources in VISA_STANDIN that match the expression: a VISA pattern ('?' any character,
+    /// '*' repeats the one before), then optionally VI_ATTR_MANF_ID and VI_ATTR_MODEL_CODE values
+    /// in braces, compared with a USB resource's second and third fields.
+    /// </summary>
     public string[] FindRsrc(string expression)
     {
-      return Instruments.Keys.ToArray();
+      string[] parts = expression.Split('{');
+      Regex pattern = new Regex("^" + parts[0].Replace('?', '.') + "$", RegexOptions.IgnoreCase);
+      List<string> found = new List<string>();
+      foreach (string resource in (Environment.GetEnvironmentVariable("VISA_STANDIN") ?? "").Split(';'))
+      {
+        string[] fields = Regex.Split(resource, "::");
+        bool match = pattern.IsMatch(resource);
+        if (parts.Length > 1)
+          foreach (Match attribute in Regex.Matches(parts[1], @"(VI_ATTR_MANF_ID|VI_ATTR_MODEL_CODE)\s*==\s*(0x[0-9A-F]+)", RegexOptions.IgnoreCase))
+            match &= fields.Length == 5 && Convert.ToInt32(fields[attribute.Groups[1].Value == "VI_ATTR_MANF_ID" ? 1 : 2], 16) == Convert.ToInt32(attribute.Groups[2].Value, 16);
+        if (match) found.Add(resource);
+      }
+      return found.ToArray();
     }
 
     public IMessage Open(string resourceName, int accessMode, int openTimeout, string options)
@@ -68,6 +87,11 @@ namespace Ivi.Visa.Interop
     public TimeSpan ZeroAdjustTime = TimeSpan.FromMilliseconds(300);
     public double Wavelength = 633, PowerRange = 0.05;
     public int Averaging = 1;
+    /// <summary>
+    /// What the sensor reads in the dark, in W; a zero adjustment subtracts the reading it takes.
+    /// </summary>
+    public double DarkPower;
+    private double zero;
     public bool AutoRange = true;
     private DateTime zeroUntil = DateTime.MinValue;
     private readonly Queue<string> errors = new Queue<string>();
@@ -100,16 +124,11 @@ namespace Ivi.Visa.Interop
         case "SENS:POW:RANG?": reply = F(PowerRange) + "\n"; return;
         case "SENS:POW:RANG:AUTO?": reply = (AutoRange ? "1" : "0") + "\n"; return;
         case "SENS:AVER:COUN?": reply = Averaging + "\n"; return;
-        case "SENS:CORR:COLL:ZERO:INIT": zeroUntil = DateTime.Now + ZeroAdjustTime; return;
+        case "SENS:CORR:COLL:ZERO:INIT": zero = Incident(); zeroUntil = DateTime.Now + ZeroAdjustTime; return;
         case "SENS:CORR:COLL:ZERO:STAT?": reply = (DateTime.Now < zeroUntil ? "1" : "0") + "\n"; return;
         case "INP:PDI:FILT:LPAS:STAT ON": return;
         case "SYST:ERR?": reply = (errors.Count > 0 ? errors.Dequeue() : "0,\"No error\"") + "\n"; return;
-        case "MEAS:SCAL:POW?":
-          string file = Environment.GetEnvironmentVariable("SIMULATED_LASER_POWER_FILE");
-          double watts = 0;
-          if (!string.IsNullOrEmpty(file) && File.Exists(file)) double.TryParse(File.ReadAllText(file), NumberStyles.Float, CultureInfo.InvariantCulture, out watts);
-          reply = F(watts) + "\n";
-          return;
+        case "MEAS:SCAL:POW?": reply = F(Incident() - zero) + "\n"; return;
       }
       bool number = p.Length > 1 && double.TryParse(p[1], NumberStyles.Float, CultureInfo.InvariantCulture, out v);
       switch (p[0])
@@ -125,6 +144,17 @@ namespace Ivi.Visa.Interop
           return;
       }
       errors.Enqueue("-113,\"Undefined header\"");
+    }
+
+    /// <summary>
+    /// The power the simulated laser emits plus the dark power, in W.
+    /// </summary>
+    private double Incident()
+    {
+      string file = Environment.GetEnvironmentVariable("SIMULATED_LASER_POWER_FILE");
+      double watts = 0;
+      if (!string.IsNullOrEmpty(file) && File.Exists(file)) double.TryParse(File.ReadAllText(file), NumberStyles.Float, CultureInfo.InvariantCulture, out watts);
+      return watts + DarkPower;
     }
 
     internal string Reply()
