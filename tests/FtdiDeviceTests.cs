@@ -219,6 +219,7 @@ namespace Tests
       Assert.Equal(5000u, loaded.GetItem("LaserVoltage"));
       Assert.Equal(0u, loaded.GetItem("SerialNumber"));   // not kept in the section
       Assert.Equal("RalbeTec", loaded.Manufacturer);
+      Assert.Equal("PID", loaded.LoopControlType);
       settings.SaveToFile(file);
       LaserSettings whole = new LaserSettings { Laser = settings.Laser };
       whole.LoadFromFile(file);
@@ -237,12 +238,11 @@ namespace Tests
       LaserSettings settings = ReadSettings();
       FtdiStandIn device = FtdiStandIn.Devices[0];
       settings.SetItem("DeviceID", 7);
-      settings.SetItem("HardwareVersion", 3);
       settings.SetItem("Wavelength", 520);
       settings.SerialNumber = "4321";
       device.Log.Clear();
       settings.WriteToDevice();
-      Assert.Equal(new[] { "INIT", "C_DELETE_EEPROM=1", "C_VERSION=0100", "C_DH=0003", "C_DC=PID" }, device.Log.Take(5));
+      Assert.Equal(new[] { "INIT", "C_DELETE_EEPROM=1", "C_VERSION=0100", "C_DH=0102", "C_DC=PID" }, device.Log.Take(5));
       Assert.Equal("C_SAVE=1", device.Log.Last());
       Assert.Equal("ID0007", device.Registers["C_DI"]);
       Assert.Equal("520", device.Registers["C_DW"]);

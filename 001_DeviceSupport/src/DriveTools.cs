@@ -68,13 +68,13 @@ namespace DeviceSupport
                     return false;
                 Descriptor = (Win32.STORAGE_DEVICE_DESCRIPTOR)Marshal.PtrToStructure(OutBuffer, typeof(Win32.STORAGE_DEVICE_DESCRIPTOR));
                 // Each offset is relative to the start of the returned buffer; the strings are
-                // read as null-terminated ANSI.
+                // read as null-terminated ANSI. A zero offset means the device has no such string.
                 IntPtr OutBufferOs = new IntPtr(OutBuffer.ToInt64() + Descriptor.VendorIdOffset);
-                VendorID = Marshal.PtrToStringAnsi(OutBufferOs);
+                if (Descriptor.VendorIdOffset != 0) VendorID = Marshal.PtrToStringAnsi(OutBufferOs);
                 OutBufferOs = new IntPtr(OutBuffer.ToInt64() + Descriptor.ProductIdOffset);
-                ProductID = Marshal.PtrToStringAnsi(OutBufferOs);
+                if (Descriptor.ProductIdOffset != 0) ProductID = Marshal.PtrToStringAnsi(OutBufferOs);
                 OutBufferOs = new IntPtr(OutBuffer.ToInt64() + Descriptor.SerialNumberOffset);
-                SerialNo = Marshal.PtrToStringAnsi(OutBufferOs);
+                if (Descriptor.SerialNumberOffset != 0) SerialNo = Marshal.PtrToStringAnsi(OutBufferOs);
             }
             finally
             {
@@ -116,6 +116,7 @@ namespace DeviceSupport
             // block the process.
             output = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
+            p.Dispose();
         }              
 
     }

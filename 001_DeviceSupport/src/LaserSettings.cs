@@ -175,6 +175,7 @@ namespace DeviceSupport
             Ini.WriteString(IniSection, "PartNumber", PartNumber);
             Ini.WriteString(IniSection, "Manufacturer", Manufacturer);
             Ini.WriteString(IniSection, "DeviceDescription", DeviceDescription);
+            Ini.WriteString(IniSection, "LoopControlType", LoopControlType);
         }
 
         public void LoadFromIniFile(IniFile Ini, string IniSection)
@@ -189,7 +190,6 @@ namespace DeviceSupport
             PartNumber = Ini.ReadString(IniSection, "PartNumber", "");
             Manufacturer = Ini.ReadString(IniSection, "Manufacturer", "");
             DeviceDescription = Ini.ReadString(IniSection, "DeviceDescription", "");
-            // LoopControlType is loaded here but not saved by SaveToIniFile.
             LoopControlType = Ini.ReadString(IniSection, "LoopControlType", "");
 
         }
@@ -206,8 +206,9 @@ namespace DeviceSupport
 			laser.WriteString("C_DELETE_EEPROM", "1");
 			// Calibration version is always written as "0100", not taken from settings[24].
 			laser.WriteString("C_VERSION", "0100");
-			// Hardware version is padded to four digits, e.g. 3 becomes "0003".
-			laser.WriteString("C_DH", settings[23].ToString("0000"));
+			// Hardware version is sent as two digits each of major and minor, e.g. 1.2 (packed as
+			// 258) becomes "0102".
+			laser.WriteString("C_DH", (settings[23] / 256).ToString("00") + (settings[23] % 256).ToString("00"));
 			laser.WriteString("C_DC", LoopControlType);
 			laser.WriteString("C_LASERVOLTAGE", settings[2].ToString());
 			laser.WriteString("C_BASE_NTC_B_VALUE", settings[3].ToString());
