@@ -77,6 +77,19 @@ namespace Tests
     }
 
     [Fact]
+    public void DefaultTemperatureOnAnUnpluggedLaserClosesIt()
+    {
+      Ui.FtdiDevices(Laser);
+      Ui.ForgetDevice();
+      Ui.RunProgram(Ui.OpenDevice(d => d is RgbLaser, f => f.Text.StartsWith("Error while") && Ui.Click(f, "OK")), main =>
+      {
+        FtdiStandIn.Devices[0].Attached = false;
+        Ui.Field<ToolStripMenuItem>(main, "DefaultTemperatureMainMenu").PerformClick();
+        Assert.Null(Ui.Field<LightSource>(main, "laser"));   // closed after the error
+      });
+    }
+
+    [Fact]
     public void LaserAtAMaximumPowerOffTheSliderGridOpens()
     {
       Ui.FtdiDevices("ML001235,MiniLas 520,0x04036014,d2xx,LP=12.35,P=12.35");

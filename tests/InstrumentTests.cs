@@ -82,7 +82,12 @@ namespace Tests
         Assert.Throws<ArgumentException>(() => laser.ModulationMode = ModulationModes.EXTERNAL_DIGITAL);
         laser.Close();
         Assert.False(laser.IsOpen);
-        Assert.Empty(NewportLaserController.SearchDevices(true));
+        Assert.Contains("/dev/ttyUSB0", NewportLaserController.SearchDevices(true).Select(c => c.PortName));
+        Assert.Contains("/dev/ttyUSB0", NewportLaserController.SearchDevices(false).Select(c => c.PortName));
+        laser.Open();
+        controller.Dispose();   // the controller no longer answers
+        laser.Close();
+        Assert.False(Ui.Field<System.IO.Ports.SerialPort>(laser, "port").IsOpen);
       }
     }
 

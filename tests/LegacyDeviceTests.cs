@@ -24,9 +24,10 @@ namespace Tests
     /// Runs the menu item with the given devices; each box is answered with the button its
     /// caption maps to and recorded as "caption: message". Gives the device that was opened next.
     /// </summary>
-    static LightSource Search(string devices, Dictionary<string, string> buttons, List<string> boxes)
+    static LightSource Search(string devices, Dictionary<string, string> buttons, List<string> boxes, string held = null)
     {
       Ui.FtdiDevices(devices);
+      if (held != null) new FtdiInterface(held).Open();   // by another program
       Ui.ForgetDevice();
       LightSource opened = null;
       bool started = false;
@@ -66,6 +67,9 @@ namespace Tests
       Assert.StartsWith("Update device interface settings: Device MiniLas HR 488 (s/n: 001234) updated successfully.", boxes[1]);
       Assert.Equal("ML001234", device.SerialNumber);
       Assert.Equal("ML001234", Assert.IsType<RgbLaser>(opened).FtdiSerialNo);
+      boxes.Clear();   // an adapter held by another program and a silent one come first
+      Search("X1,FT232R USB UART,0x04036001,d2xx;X2,FT232R USB UART,0x04036001,d2xx,SYNC=READY;" + Old, Yes, boxes, "X1");
+      Assert.Equal("ML001234", FtdiStandIn.Devices[2].SerialNumber);
     }
 
     [Fact]

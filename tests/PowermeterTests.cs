@@ -84,6 +84,9 @@ namespace Tests
         Assert.Equal("-222,\"Data out of range\"\n", Assert.Throws<InvalidOperationException>(() => pm.Averaging = 0).Message);
         Assert.Equal("Timeout during Zero Adjust.", Assert.Throws<Exception>(() => pm.ZeroAdjust()).Message);
         pm.Close();
+        meter.Sensor = "S120C,2";   // a sensor identity with one field too many
+        Assert.Throws<FormatException>(() => pm.Open());
+        Assert.False(meter.IsOpen);
       }
       finally
       {

@@ -19,20 +19,17 @@ namespace DeviceClasses
 			// Find all serial ports that look like they have a Newport controller connected
 			List<NewportLaserController> devices=new List<NewportLaserController>();
 			
-			if(ActiveScan==false)
+			foreach(String portname in SerialPort.GetPortNames())
 			{
-				foreach(String portname in SerialPort.GetPortNames())
+				// On POSIX operating systems we need to check the availability of all ports
+				// On Windows, we can just check COMx.
+				if(Environment.OSVersion.Platform!=PlatformID.Win32NT || portname.StartsWith("COM"))
 				{
-					// On POSIX operating systems we need to check the availability of all ports
-					// On Windows, we can just check COMx.
-					if(portname.StartsWith("COM"))
+					NewportLaserController devObject = new NewportLaserController(portname);
+					// For a passive check, being able to open the port is enough.
+					if(devObject.CheckPort(ActiveScan))
 					{
-						NewportLaserController devObject = new NewportLaserController(portname);
-						// For a passive check, being able to open the port is enough.
-						if(devObject.CheckPort(ActiveScan))
-						{
-							devices.Add(devObject);
-						}
+						devices.Add(devObject);
 					}
 				}
 			}
@@ -144,8 +141,14 @@ namespace DeviceClasses
 			
 			try
 			{
-				SendCommand("ONDELAY 3000"); // Power-off laser controller after 3s, after last command.
-				ClosePort();
+				try
+				{
+					SendCommand("ONDELAY 3000"); // Power-off laser controller after 3s, after last command.
+				}
+				finally
+				{
+					ClosePort();
+				}
 			}
 			catch {}
 			

@@ -77,6 +77,7 @@ namespace DeviceClasses
 								var resList = (string[])FindRsrcMethod.Invoke(resourceManager, new object[]{FindPatternPM100USB});
 								foreach(string resource in resList)
 									devices.Add(new PM100USB(resource));
+								try {Marshal.ReleaseComObject(resourceManager);} catch(Exception) {}
 								break;
 							}
 						}
@@ -109,12 +110,14 @@ namespace DeviceClasses
 		}
 		private static string GetRegKey(RegistryHive RegHive, string KeyName, string PropertyName)
 		{
-			var hklm = RegistryKey.OpenBaseKey(RegHive, RegistryView.Default);
-			var key = hklm.OpenSubKey(KeyName);
-			if (key == null) return null;
-			var val = key.GetValue(PropertyName);
-			if (val == null) return null;
-			return val.ToString();
+			using (var hklm = RegistryKey.OpenBaseKey(RegHive, RegistryView.Default))
+			using (var key = hklm.OpenSubKey(KeyName))
+			{
+				if (key == null) return null;
+				var val = key.GetValue(PropertyName);
+				if (val == null) return null;
+				return val.ToString();
+			}
 		}
 		#endregion
 
@@ -227,12 +230,13 @@ namespace DeviceClasses
 			}
 			catch(TargetInvocationException exc)
 			{
-				isOpen = false;
+				// Close releases a session that was opened before the failure.
+				Close();
 				throw exc.InnerException;
 			}
 			catch
 			{ 
-				isOpen = false;
+				Close();
 				throw;
 			}
 		}

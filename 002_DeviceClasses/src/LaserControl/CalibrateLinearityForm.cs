@@ -545,9 +545,9 @@ namespace LaserControl
                 if (Data[i] < Ymin) Ymin = Data[i];
                 if (Data[i] > Ymax) Ymax = Data[i];
             }
-            // In Test mode the top of the scale is capped at 1.2, so one large ratio cannot
-            // flatten the rest of the curve.
-            if ((testRadioButton.Checked) && (Ymax > 1.2))
+            // In Test mode the top of the linearity scale is capped at 1.2, so one large ratio
+            // cannot flatten the rest of the curve.
+            if ((testRadioButton.Checked) && linearity && (Ymax > 1.2))
             {
                 Ymax = 1.2f;
             }
@@ -638,14 +638,17 @@ namespace LaserControl
             Cursor.Current = Cursors.WaitCursor;
             try
             {
-                StreamWriter w = new StreamWriter(dlg.FileName);
-                // One tab-separated line per sweep point, with power in mW.
-                w.WriteLine("Current [mA]\tPower [mW]");
-                for (int i = 0; i < laserPower.Count; i++)
+                using (StreamWriter w = new StreamWriter(dlg.FileName))
                 {
-                    w.WriteLine(laserPower[i].ToString() + "\t" + measuredPower[i].ToString());
+                    // One tab-separated line per sweep point, setpoint in the source's unit and
+                    // power in mW.
+                    w.WriteLine("Current [" + unit + "]\tPower [mW]");
+                    for (int i = 0; i < laserPower.Count; i++)
+                    {
+                        w.WriteLine(laserPower[i].ToString() + "\t" + measuredPower[i].ToString());
+                    }
+                    w.Close();
                 }
-                w.Close();
             }
             catch(Exception ex)
             {

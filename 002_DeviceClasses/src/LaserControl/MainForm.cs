@@ -138,7 +138,7 @@ namespace LaserControl
                   {
                     // extract version number for this config path
                     string folderName = Path.GetFileName(Path.GetDirectoryName(filePath));
-                    if (String.Compare(folderName, configVersion, StringComparison.Ordinal) > 0)
+                    if (new Version(folderName).CompareTo(new Version(configVersion)) > 0)
                     { // replace this config file with the highest version number
                       configVersion = folderName;
                       configFilepath = filePath;
@@ -665,23 +665,24 @@ namespace LaserControl
             // add mimimum necessary information from eeprom and rewrite
             FtdiInterface fi = new FtdiInterface(node.SerialNumber);
             fi.BaudRate = 57600;
-            // The baud rate is set before Open.
-            fi.Open();
             int serialNo;
             string model, manufacturer, ID;
             try
             {
               try
               {
+                // The baud rate is set before Open. An adapter that cannot be opened, e.g. one
+                // held by another program, is skipped like one that does not answer.
+                fi.Open();
                 // Handshake: "?" must answer "SYNCHRONIZE", echoing it must answer "OK", and only
                 // then are the device queries sent. Any other reply or an exception skips the
                 // update.
                 fi.WriteLine("?");
                 if (fi.ReadLine() != "SYNCHRONIZE")
-                  break;
+                  continue;
                 fi.WriteLine("SYNCHRONIZE");
                 if (fi.ReadLine() != "OK")
-                  break;
+                  continue;
                 fi.WriteLine("DM?");
                 // Replies start with a two-character status prefix "0 ". Comparisons include it,
                 // and Substring(2) strips it.
@@ -691,11 +692,11 @@ namespace LaserControl
                   && (manufacturer != "0 RalbeTec") && (manufacturer != "0 RALBETEC")
                   && (manufacturer != "0 RALVEFEN") && (manufacturer != "0 Ralvefen")
                   )
-                  break;
+                  continue;
               }
               catch
               {
-                break;
+                continue;
               }
 
               fi.WriteLine("DI?");
@@ -751,12 +752,12 @@ namespace LaserControl
                   break;
               }
               if (ID == null)
-                break;
+                continue;
 
               fi.WriteLine("DS?");
               // Example: the reply "0 1234" parses to 1234.
               if (!int.TryParse(fi.ReadLine().Substring(2), out serialNo))
-                break;
+                continue;
               fi.WriteLine("DT?");
               string productName = fi.ReadLine().Substring(2);
               // Set as soon as one device is identified, even if the user then declines the
@@ -771,7 +772,7 @@ namespace LaserControl
                           + Environment.NewLine
                           + "Do you want to update this device now?", "Update device interface settings", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.No)
               {
-                break;
+                continue;
               }
               // OK - update eeprom
               FtdiInterface.FT_PROGRAM_DATA eeprom = fi.NewEepromData(); // retrieve default set of values
@@ -872,7 +873,7 @@ namespace LaserControl
             }
             finally
             {
-              // Runs on every exit from the try, including break and exceptions, so the port is
+              // Runs on every exit from the try, including continue and exceptions, so the port is
               // closed either way.
               fi.Close();
             }
@@ -1059,7 +1060,9 @@ namespace LaserControl
         {
           HandleGeneralException(ex.Message, "setting temperature");
         }
-        temperatureValueSlider.Value = (laser as ITemperatureControlled).TargetTemperature;
+        // A general error closes or drops the device, and then there is no target to show.
+        if ((laser != null) && laser.IsOpen)
+          temperatureValueSlider.Value = (laser as ITemperatureControlled).TargetTemperature;
       }
     }
 
@@ -1134,7 +1137,8 @@ namespace LaserControl
       // need to fill the panel manually (panel backcolor property insufficient): not efficient, but required for gradient brush
       // we paint here directly on panel that is part of the form, and therefore does not need to be instantiated every time
 
-      e.Graphics.FillRectangle(new System.Drawing.Drawing2D.LinearGradientBrush(e.ClipRectangle, Color.FromArgb(114, 142, 193), Color.FromArgb(73, 98, 142), 90), e.ClipRectangle);
+      using (System.Drawing.Drawing2D.LinearGradientBrush brush = new System.Drawing.Drawing2D.LinearGradientBrush(e.ClipRectangle, Color.FromArgb(114, 142, 193), Color.FromArgb(73, 98, 142), 90))
+        e.Graphics.FillRectangle(brush, e.ClipRectangle);
     }
 
     private void FirmwareUpdateButton_Click(object sender, EventArgs e)
@@ -1229,13 +1233,15 @@ namespace LaserControl
     private static string GetRegKey(RegistryHive RegHive, string KeyName, string PropertyName)
     {
       // Opens the local registry. A missing key or value returns null.
-      RegistryKey rk = RegistryKey.OpenBaseKey(RegHive, RegistryView.Default);
-      RegistryKey key = rk.OpenSubKey(KeyName);
-      if (key == null) return null;
+      using (RegistryKey rk = RegistryKey.OpenBaseKey(RegHive, RegistryView.Default))
+      using (RegistryKey key = rk.OpenSubKey(KeyName))
+      {
+        if (key == null) return null;
 
-      object RegPropertyValue = key.GetValue(PropertyName);
-      if (RegPropertyValue == null) return null;
-      return RegPropertyValue.ToString();
+        object RegPropertyValue = key.GetValue(PropertyName);
+        if (RegPropertyValue == null) return null;
+        return RegPropertyValue.ToString();
+      }
     }
 
     private void calibrateLinearityMainMenu_Click(object sender, EventArgs e)
