@@ -39,6 +39,9 @@ namespace Tests
       Assert.Equal(' ', table.ColumnDelimiter);
       Assert.Equal(20, table.Data[1, 1]);
       Assert.Equal(new[] { "x", "y" }, table.ColumnHeaders);
+
+      table.LoadText("1\t2\t3\n4\t5\n6\t7\t8\n");
+      Assert.Equal(double.NaN, table.Data[2, 1]);   // missing, not 0
     }
 
     [Fact]

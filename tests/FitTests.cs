@@ -109,6 +109,14 @@ namespace Tests
       Assert.Equal(2, fit.Coeff(0), 4);
       Assert.Equal(1, fit.Coeff(1));
       Assert.Throws<Exception>(() => fit.AddPoint(3, 0));
+
+      fit.Reset();   // a fixed coefficient before the varied one
+      fit.SetData(new[] { 0.0, 1, 2 }, new[] { 200.0, 200 * Math.Exp(-1), 200 * Math.Exp(-2) });
+      fit.varyCoeff[0] = false;
+      fit.varyCoeff[1] = true;
+      fit.SetInitialCoeff(0, 200);
+      fit.SetInitialCoeff(1, 0.5);
+      Assert.Equal(1, fit.Coeff(1), 4);
     }
   }
 

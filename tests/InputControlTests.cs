@@ -56,6 +56,7 @@ namespace Tests
       box.Text = "7";
       Key(box, Keys.Escape);
       Assert.Equal("-0.4", box.Text);
+      Assert.Equal(6, byUser);   // nothing changed by Escape
     }
 
     [Fact]

@@ -59,6 +59,10 @@ namespace Tests
       Assert.Equal(Color.Red.ToArgb(), d.bm.GetPixel(d.CoordToScreenX(150), d.CoordToScreenY(50)).ToArgb());
       Assert.Equal(Color.Blue.ToArgb(), d.bm.GetPixel(d.CoordToScreenX(100), d.CoordToScreenY(80)).ToArgb());
       Assert.Equal(Color.Black.ToArgb(), d.bm.GetPixel(d.BorderLeft, 60).ToArgb());   // axis frame
+      Bitmap shown = d.bm;
+      d.Start();
+      d.Finish();
+      Assert.Throws<ArgumentException>(() => shown.Width);   // released once replaced
     }
 
     [Fact]

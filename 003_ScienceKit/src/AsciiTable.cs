@@ -101,6 +101,9 @@ namespace ScienceKit
 
 				log.AppendLine ("Reading file with " + lineStarts.Count + " lines.");
 				switch (lineEndings) {
+				case 0:
+					// a single line without a line break
+					break;
 				case 1:
 					log.AppendLine ("Line endings: CR-LF (Windows)");
 					break;
@@ -302,8 +305,9 @@ namespace ScienceKit
 					for (i = numHeaderLines1; i < numLines - numFooterLines1; i++) {
 						double[] lineData;
 						lineData = ParseLine (Text, lineStarts[i], lineLengths[i]);
-						for (int j = 0; j < lineData.Length; j++) {
-							Data[j, i - numHeaderLines1] = lineData[j];
+						// Cells missing from a shorter line are NaN, as unparsable ones are.
+						for (int j = 0; j < numDataColumns; j++) {
+							Data[j, i - numHeaderLines1] = j < lineData.Length ? lineData[j] : Double.NaN;
 						}
 					}
 					for (i = 0; i < numHeaderLines1; i++) {

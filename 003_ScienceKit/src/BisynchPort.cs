@@ -20,7 +20,7 @@ namespace ScienceKit
 		const char EOT = (char)0x04;
 		const char ENQ = (char)0x05;
 		const char ACK = (char)0x06;
-		const char NAK = (char)0x0F;
+		const char NAK = (char)0x15;
 
 		object theLock = new object ();
 		

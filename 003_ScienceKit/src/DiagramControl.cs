@@ -159,7 +159,8 @@ namespace ScienceKit
 			if (gr!=null) gr.Dispose();
 			gr = Graphics.FromImage(bm);
 
-			gr.FillRectangle(new SolidBrush(diagramColor), borderLeft, borderTop, w - borderLeft - borderRight, h - borderTop - borderBottom);
+			using (SolidBrush brush = new SolidBrush(diagramColor))
+				gr.FillRectangle(brush, borderLeft, borderTop, w - borderLeft - borderRight, h - borderTop - borderBottom);
 			// Size is read back from the Graphics clip, so it matches what SetCoordTransformation
 			// later uses.
 			bmWidth = (int)gr.VisibleClipBounds.Width;
@@ -173,7 +174,10 @@ namespace ScienceKit
 		public virtual void Finish()
 		{
 			if (bm == null) return;
+			// The bitmap shown until now is released once the new one replaces it.
+			Image old = Image;
 			Image = bm;
+			if (old != null && old != bm) old.Dispose();
 			Refresh();
 		}
 
@@ -283,6 +287,7 @@ namespace ScienceKit
 
 			vals = GetAxisTicks(minY, maxY, logY, -1/m22);
 			for (int i=0; i<vals.Length; i++) DrawHorizontalLine(vals[i], pen);
+			pen.Dispose();
 		}
 
 		/// <summary>
@@ -507,6 +512,8 @@ namespace ScienceKit
 			gr.FillRectangle(bgBrush, 0, bmHeight - borderBottom, bmWidth, borderBottom);
 			gr.FillRectangle(bgBrush, 0, borderTop, borderLeft, bmHeight - borderTop - borderBottom);
 			gr.FillRectangle(bgBrush, bmWidth - borderRight, borderTop, borderRight, bmHeight - borderTop - borderBottom);
+			// Only a brush made above is released, not the shared system brush.
+			if (c.BackColor != Color.Transparent) bgBrush.Dispose();
 			gr.DrawRectangle(axisPen, borderLeft, borderTop, bmWidth - borderLeft - borderRight, bmHeight - borderTop - borderBottom);
 
 			if (axisLabelX != "") gr.DrawString(axisLabelX, diagramFont, axisBrush, (bmWidth - borderRight + borderLeft - gr.MeasureString(axisLabelX, diagramFont).Width) / 2, bmHeight - borderBottom + 19);
@@ -588,6 +595,7 @@ namespace ScienceKit
 				SolidBrush brush = new SolidBrush(pen.Color);
 				for (int i = 0; i < Count; i++)
 					gr.FillRectangle(brush, points[i].X - 2, points[i].Y - 2, 5, 5);
+				brush.Dispose();
 			}
 		}
 
@@ -609,6 +617,7 @@ namespace ScienceKit
 				SolidBrush brush = new SolidBrush(pen.Color);
 				for (int i = 0; i < Count; i++)
 					gr.FillRectangle(brush, points[i].X - 2, points[i].Y - 2, 5, 5);
+				brush.Dispose();
 			}
 		}
 

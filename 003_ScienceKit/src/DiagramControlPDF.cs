@@ -71,14 +71,17 @@ namespace ScienceKit
 
         public void FinishPDF(string filename)
         {
-            if (pdf != null)
+            try
             {
-                pdf.Save(filename);
-                pdf.Dispose();
+                if (pdf != null) pdf.Save(filename);
             }
-            // The graphics object is always disposed here, including one that was passed in by the
-            // caller.
-            gfx.Dispose();
+            finally
+            {
+                if (pdf != null) pdf.Dispose();
+                // The graphics object is always disposed here, including one that was passed in by
+                // the caller, even when saving fails.
+                gfx.Dispose();
+            }
         }
 
         public override void Finish()
@@ -139,6 +142,7 @@ namespace ScienceKit
             gfx.DrawRectangle(backb, 0, bmHeight - borderBottom, bmWidth, borderBottom);
             gfx.DrawRectangle(backb, 0, borderTop, borderLeft, bmHeight - borderTop - borderBottom);
             gfx.DrawRectangle(backb, bmWidth - borderRight, borderTop, borderRight, bmHeight - borderTop - borderBottom);
+            if (backb != Brushes.White) backb.Dispose();
             gfx.DrawRectangle(axisPen, borderLeft, borderTop, bmWidth - borderLeft - borderRight, bmHeight - borderTop - borderBottom);
             if (axisLabelX != "")
             {
@@ -222,6 +226,7 @@ namespace ScienceKit
             {
                 Brush brush = new SolidBrush(pen.Color);
                 for (int i = 0; i < Count; i++) gfx.DrawRectangle(brush, points[i].X - 2, points[i].Y - 2, 5, 5);
+                brush.Dispose();
             }
         }
 
@@ -240,6 +245,7 @@ namespace ScienceKit
             {
                 Brush brush = new SolidBrush(pen.Color);
                 for (int i = 0; i < Count; i++) gfx.DrawRectangle(brush, points[i].X - 2, points[i].Y - 2, 5, 5);
+                brush.Dispose();
             }
         }
 

@@ -96,13 +96,12 @@ namespace ScienceKit
                     valu = value;
                     if (checkMinMax)
                     {
-                        // Clamping happens after the inequality test, so an out-of-range value
-                        // still raises ValueChanged if it differs, and the event sees the clamped
-                        // value.
+                        // Clamping happens after the inequality test, so ValueChanged is raised
+                        // only if the clamped value differs, and the event sees the clamped value.
                         if (valu > maximum) valu = maximum;
                         else if (valu < minimum) valu = minimum;
                     }
-                    if (ValueChanged != null) ValueChanged(this, EventArgs.Empty);
+                    if (ValueChanged != null && valu != oldValue) ValueChanged(this, EventArgs.Empty);
                 }
                 this.Text = NumberConversion.FormatFloat(valu, chars);
             }
@@ -195,6 +194,7 @@ namespace ScienceKit
                     break;
                 case Keys.Escape:
                     // reset to old value
+                    oldValue = valu;
                     this.Text = NumberConversion.FormatFloat(valu, chars);
                     break;
                 default:

@@ -88,13 +88,14 @@ namespace ScienceKit
             {
                 if (value != valu)
                 {
+                    float old = valu;
                     valu = value;
                     if (checkMinMax)
                     {
                         if (valu > maximum) valu = maximum;
                         else if (valu < minimum) valu = minimum;
                     }
-                    if (ValueChanged != null) ValueChanged(this, EventArgs.Empty);
+                    if (ValueChanged != null && valu != old) ValueChanged(this, EventArgs.Empty);
                 }
                 this.Text = NumberConversion.FormatFloat(valu, chars);
             }

@@ -51,11 +51,10 @@ namespace ScienceKit
                     }
                     else if ((pos = s.IndexOf('=')) >= 0)
                     {
-                        // A key with nothing after '=' is stored as an empty string; its name is
-                        // not trimmed, unlike the other branch.
+                        // A key with nothing after '=' is stored as an empty string.
                         if (pos == s.Length - 1)
                         {
-                            string emptyName = section + s.Substring(0, pos);
+                            string emptyName = section + s.Substring(0, pos).TrimEnd();
                             if (!ini.ContainsKey(emptyName)) ini.Add(emptyName, "");
                         }
                         else
@@ -143,7 +142,7 @@ namespace ScienceKit
             string name = "[" + Section + "]";
             foreach (string key in ini.Keys)
             {
-                if (key.StartsWith(name)) result.Add(key.Substring(name.Length));
+                if (key.StartsWith(name, StringComparison.InvariantCultureIgnoreCase)) result.Add(key.Substring(name.Length));
             }
             if (parentFile != null)
             {

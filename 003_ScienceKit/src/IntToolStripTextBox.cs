@@ -65,10 +65,10 @@ namespace ScienceKit
             get { return valu; }
             set
             {
-                // ValueChanged fires only when the requested value differs from the stored one.
-                // The clamped result can still equal the old value.
+                // ValueChanged fires only when the clamped value differs from the stored one.
                 if (value != valu)
                 {
+                    int old = valu;
                     valu = value;
                     if (checkMinMax)
                     {
@@ -77,7 +77,7 @@ namespace ScienceKit
                         if (valu > maximum) valu = maximum;
                         else if (valu < minimum) valu = minimum;
                     }
-                    if (ValueChanged != null) ValueChanged(this, EventArgs.Empty);
+                    if (ValueChanged != null && valu != old) ValueChanged(this, EventArgs.Empty);
                 }
                 // Text is always rewritten, so invalid or unformatted typing is replaced even when
                 // the value is unchanged.

@@ -12,10 +12,10 @@ namespace ScienceKit
     {
         private Object theLock = new object();
         /// <summary>
-        /// Shared transmit/receive buffer, guarded by theLock. 262 bytes covers a write frame of 9
-        /// + 2 * 126 bytes.
+        /// Shared transmit/receive buffer, guarded by theLock. 263 bytes covers a write frame of 9
+        /// + 2 * 127 bytes.
         /// </summary>
-        byte[] OutInBytes = new byte[262];
+        byte[] OutInBytes = new byte[263];
 
         const int ModbusMaxWords = 127; //Maximum number of words in  one Modbus message
 

@@ -239,8 +239,7 @@ namespace ScienceKit
                 indxr[p] = k;
                 indxc[p] = j;
 
-                // On this early return, a and b are left partly reduced.
-                if (a[j, j] == 0.0) return; //matrix is singular
+                if (a[j, j] == 0.0) throw new Exception("Singular matrix in fit."); //matrix is singular
 
                 double pivinv = 1.0 / a[j, j];
                 // Setting the diagonal to 1 before scaling leaves 1/pivot there. This is how the
@@ -341,8 +340,7 @@ namespace ScienceKit
                         k = 0;
                         for (m = 1; m <= l; ++m)
                         {
-                            ++k;
-                            if (varyCoeff[m - 1]) alpha[j, k] += wt * dyda[m - 1];
+                            if (varyCoeff[m - 1]) alpha[j, ++k] += wt * dyda[m - 1];
                         }
                         beta[j] += dy * wt;
                     }

@@ -116,13 +116,14 @@ namespace ScienceKit {
 
             // adjust y range
             if (yMin == yMax) yMax = yMin + 1.0;
-            // IncludeZero only lowers MinY, and only when every visible value is above zero.
+            // IncludeZero lowers MinY when every visible value is above zero, and raises MaxY when
+            // every one is below.
             if (IncludeZero && yMin > 0.0) {
                 diagramControl1.MinY = 0;
             } else {
                 diagramControl1.MinY = (float)yMin;
             }
-            diagramControl1.MaxY = (float)yMax;
+            diagramControl1.MaxY = (IncludeZero && yMax < 0.0) ? 0 : (float)yMax;
             if (!double.IsNaN(referenceLine)) {
                 // Headroom keeps the reference line below the top edge. For example, a reference
                 // of 10 raises MaxY to at least 10.5.

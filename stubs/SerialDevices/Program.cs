@@ -128,7 +128,7 @@ class Program
     };
   }
 
-  const byte STX = 2, ETX = 3, EOT = 4, ENQ = 5, ACK = 6, NAK = 0x0F;
+  const byte STX = 2, ETX = 3, EOT = 4, ENQ = 5, ACK = 6, NAK = 0x15;
 
   /// <summary>
   /// Parameters by two-letter mnemonic. Reads: EOT, address digits twice each, mnemonic, ENQ;
