@@ -150,7 +150,7 @@ namespace DeviceSupport
         public LaserSettings()
         {
             // Must equal the length of itemNames and the other parallel arrays.
-            this.numItems = 31;
+            this.numItems = itemNames.Length;
         }
 
         public override string[] ItemNames { get { return itemNames; } }
@@ -204,44 +204,43 @@ namespace DeviceSupport
 			RgbLaser laser = device as RgbLaser;	
 			laser.WriteString("INIT", "");
 			laser.WriteString("C_DELETE_EEPROM", "1");
-			// Calibration version is always written as "0100", not taken from settings[24].
+			// Calibration version is always written as "0100", not taken from the settings.
 			laser.WriteString("C_VERSION", "0100");
 			// Hardware version is sent as two digits each of major and minor, e.g. 1.2 (packed as
 			// 258) becomes "0102".
-			laser.WriteString("C_DH", (settings[23] / 256).ToString("00") + (settings[23] % 256).ToString("00"));
+			laser.WriteString("C_DH", (settings[(int)LaserSettingsItems.HardwareVersion] / 256).ToString("00") + (settings[(int)LaserSettingsItems.HardwareVersion] % 256).ToString("00"));
 			laser.WriteString("C_DC", LoopControlType);
-			laser.WriteString("C_LASERVOLTAGE", settings[2].ToString());
-			laser.WriteString("C_BASE_NTC_B_VALUE", settings[3].ToString());
-			laser.WriteString("C_BASE_NTC_NOMINAL_VALUE", settings[4].ToString());
-			laser.WriteString("C_BASE_OVER_TEMPERATURE", settings[5].ToString());
-			laser.WriteString("C_BASE_UNDER_TEMPERATURE", settings[6].ToString());
-			laser.WriteString("C_LASER_NTC_B_VALUE", settings[7].ToString());
-			laser.WriteString("C_LASER_NTC_NOMINAL_VALUE", settings[8].ToString());
-			laser.WriteString("C_LASER_TEMPERATURE", settings[9].ToString());
-			laser.WriteString("C_LASER_TEMPERATURE_UPPER_LIMIT", settings[10].ToString());
-			laser.WriteString("C_LASER_TEMPERATURE_LOWER_LIMIT", settings[11].ToString());
-			laser.WriteString("C_LASER_OVER_TEMPERATURE", settings[12].ToString());
-			laser.WriteString("C_LASER_UNDER_TEMPERATURE", settings[13].ToString());
-			laser.WriteString("C_TEMPERATURE_OK_TOLERANCE", settings[14].ToString());
+			laser.WriteString("C_LASERVOLTAGE", settings[(int)LaserSettingsItems.LaserVoltage].ToString());
+			laser.WriteString("C_BASE_NTC_B_VALUE", settings[(int)LaserSettingsItems.BasePlateNtcBValue].ToString());
+			laser.WriteString("C_BASE_NTC_NOMINAL_VALUE", settings[(int)LaserSettingsItems.BasePlateNtcNominalValue].ToString());
+			laser.WriteString("C_BASE_OVER_TEMPERATURE", settings[(int)LaserSettingsItems.BasePlateOverTemperature].ToString());
+			laser.WriteString("C_BASE_UNDER_TEMPERATURE", settings[(int)LaserSettingsItems.BasePlateUnderTemperature].ToString());
+			laser.WriteString("C_LASER_NTC_B_VALUE", settings[(int)LaserSettingsItems.LaserNtcBValue].ToString());
+			laser.WriteString("C_LASER_NTC_NOMINAL_VALUE", settings[(int)LaserSettingsItems.LaserNtcNominalValue].ToString());
+			laser.WriteString("C_LASER_TEMPERATURE", settings[(int)LaserSettingsItems.LaserDefaultTemperature].ToString());
+			laser.WriteString("C_LASER_TEMPERATURE_UPPER_LIMIT", settings[(int)LaserSettingsItems.LaserTemperatureUpperLimit].ToString());
+			laser.WriteString("C_LASER_TEMPERATURE_LOWER_LIMIT", settings[(int)LaserSettingsItems.LaserTemperatureLowerLimit].ToString());
+			laser.WriteString("C_LASER_OVER_TEMPERATURE", settings[(int)LaserSettingsItems.LaserOverTemperature].ToString());
+			laser.WriteString("C_LASER_UNDER_TEMPERATURE", settings[(int)LaserSettingsItems.LaserUnderTemperature].ToString());
+			laser.WriteString("C_TEMPERATURE_OK_TOLERANCE", settings[(int)LaserSettingsItems.TemperatureOkTolerance].ToString());
 			// Device ID is sent with an "ID" prefix and four digits, e.g. 7 becomes "ID0007",
 			// matching the prefix stripped in ReadFromDevice.
-			laser.WriteString("C_DI", "ID" + settings[16].ToString("D4"));
+			laser.WriteString("C_DI", "ID" + settings[(int)LaserSettingsItems.DeviceID].ToString("D4"));
 			laser.WriteString("C_DN", PartNumber);
 			laser.WriteString("C_DM", Manufacturer);
 			laser.WriteString("C_DT", DeviceDescription);
-			laser.WriteString("C_DW", settings[18].ToString());
+			laser.WriteString("C_DW", settings[(int)LaserSettingsItems.Wavelength].ToString());
 			laser.WriteString("C_RESET_SETTINGS", "1");
 			laser.WriteString("C_RESET_RUNTIME", "1");
-			// Optical features are always set to "A", independent of settings[15].
+			// Optical features are always set to "A", independent of the settings.
 			laser.WriteString("C_DF", "A");
-			laser.WriteString("C_IOP_CW", settings[22].ToString());
+			laser.WriteString("C_IOP_CW", settings[(int)LaserSettingsItems.OperatingCurrent_CW].ToString());
 			// Production date is today's date in day.month.year form and is also stored in
 			// ProductionDate.
-			DateTime prodDate = DateTime.Today;
-			ProductionDate = prodDate.ToString("dd.MM.yyyy");
+			ProductionDate = DateTime.Today.ToString("dd.MM.yyyy");
 			laser.WriteString("C_PRODUCTION_DATE", ProductionDate);
 			laser.WriteString("C_DS", SerialNumber);
-			laser.WriteString("C_LP", settings[17].ToString());
+			laser.WriteString("C_LP", settings[(int)LaserSettingsItems.MaxPower].ToString());
 			laser.WriteString("C_SAVE", "1");
         }
 
