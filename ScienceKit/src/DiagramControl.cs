@@ -57,8 +57,8 @@ namespace ScienceKit
 		/// Screen coordinates are clamped to about plus or minus 2^23, so far off-scale points
 		/// still give finite int pixels for GDI+ instead of overflowing the cast.
 		/// </summary>
-		private const int screenMinValue = (int)-8.388608E+006;
-		const int screenMaxValue = (int)8.388607E+006;
+		private const int screenMinValue = -8388608;
+		const int screenMaxValue = 8388607;
 
 		protected Brush selectionBoxBrush = new SolidBrush(Color.FromArgb(210, 210, 220));
 
@@ -698,9 +698,9 @@ namespace ScienceKit
 				labelsLeft[labelsCount] = xsLeft;
 				labelsRight[labelsCount] = xsRight;
 				labelsCount += 1;
-				// Only 100 slots exist. When full, the last slot is overwritten again and again,
+				// Only maxLabels slots exist. When full, the last slot is overwritten again and again,
 				// so only the newest label there is remembered.
-				if (labelsCount > 99) labelsCount = 99;
+				if (labelsCount > maxLabels - 1) labelsCount = maxLabels - 1;
 			}
 		}
 

@@ -51,8 +51,7 @@ namespace ScienceKit
             // Must run after bmWidth and bmHeight are set, since the transformation depends on the
             // page size.
             SetCoordTransformation();
-            XPdfFontOptions options = new XPdfFontOptions(PdfFontEncoding.Unicode, PdfFontEmbedding.None);
-            font = new XFont(diagramFont.Name, (double)diagramFont.Size, XFontStyleEx.Regular);
+            font = new XFont(diagramFont.Name, diagramFont.Size, XFontStyleEx.Regular);
         }
 
         // use this to export to an external PDF document with an existing graphic context
@@ -66,7 +65,7 @@ namespace ScienceKit
             bmHeight = (int)(double)gfx.PdfPage.Height;
             labelsCount = 0;
             SetCoordTransformation();
-            font = new XFont(diagramFont.Name, (double)diagramFont.Size, XFontStyleEx.Regular);
+            font = new XFont(diagramFont.Name, diagramFont.Size, XFontStyleEx.Regular);
         }
 
         public void FinishPDF(string filename)
@@ -330,9 +329,8 @@ namespace ScienceKit
             labelsLeft[labelsCount] = left;
             labelsRight[labelsCount] = right;
             labelsCount++;
-            // Once 99 labels are stored, each new label overwrites slot 99, so the label arrays
-            // need at least 100 entries.
-            if (labelsCount > 99) labelsCount = 99;
+            // Once the arrays are full, each new label overwrites the last slot.
+            if (labelsCount > maxLabels - 1) labelsCount = maxLabels - 1;
         }
     }
 }
