@@ -12,10 +12,10 @@ namespace ScienceKit
     {
         private Object theLock = new object();
         /// <summary>
-        /// Shared transmit/receive buffer, guarded by theLock. 263 bytes covers a write frame of 9
-        /// + 2 * 127 bytes.
+        /// Shared transmit/receive buffer, guarded by theLock, sized for a write frame of
+        /// ModbusMaxWords words.
         /// </summary>
-        byte[] OutInBytes = new byte[263];
+        byte[] OutInBytes = new byte[9 + 2 * ModbusMaxWords];
 
         const int ModbusMaxWords = 127; //Maximum number of words in  one Modbus message
 
@@ -65,7 +65,7 @@ namespace ScienceKit
                 if (OutInBytes[0] != devaddr) throw new Exception("Modbus: invalid device address in reply (dev:" + devaddr + ")");
                 // An exception reply has the function code with the high bit set (above 0x7F). Its
                 // frame is 5 bytes: address, function, code, CRC low, CRC high.
-                if (OutInBytes[1] > ModbusMaxWords) // Error message
+                if (OutInBytes[1] > 0x7F) // Error message
                 {
                     if (OutInBytes[3] + 256 * OutInBytes[4] != CalcCRC(OutInBytes, 3)) throw new Exception("Modbus: wrong CRC in reply (dev: " + devaddr + ")");
                     switch (OutInBytes[2])
@@ -112,7 +112,6 @@ namespace ScienceKit
         {
             lock (theLock)
             {
-                ushort[] InWords = new ushort[count];
                 OutInBytes[0] = devaddr;
                 OutInBytes[1] = 0x10;       // Function 16: write
                 OutInBytes[2] = (byte)(memaddr / 256);
@@ -145,7 +144,7 @@ namespace ScienceKit
                 }
                 Read(OutInBytes, 0, 5);
                 if (OutInBytes[0] != devaddr) throw new Exception("Modbus: invalid device address in reply (dev:" + devaddr + ")");
-                if (OutInBytes[1] > ModbusMaxWords) // Error message
+                if (OutInBytes[1] > 0x7F) // Error message
                 {
                     if (OutInBytes[3] + 256 * OutInBytes[4] != CalcCRC(OutInBytes, 3)) throw new Exception("Modbus: wrong CRC in reply (dev: " + devaddr + ")");
                     switch (OutInBytes[2])
@@ -172,7 +171,7 @@ namespace ScienceKit
                 // belongs to a different request.
                 if (OutInBytes[2] * 256 + OutInBytes[3] != memaddr) throw new Exception(" Modbus: invalid memory address in reply (dev:" + devaddr + ")");
                 if (OutInBytes[4] * 256 + OutInBytes[5] != count) throw new Exception(" Modbus: invalid count in reply (dev:" + devaddr + ")");
-                if (OutInBytes[6] + 256 * OutInBytes[7] != CalcCRC(OutInBytes, 6)) throw new Exception("Modbus: wrong CRC " + ((int)(OutInBytes[6] + 256 * OutInBytes[7])).ToString("X4") + " instead of " + CalcCRC(OutInBytes, 6).ToString("X4") + " in reply (dev: " + devaddr + ")");
+                if (OutInBytes[6] + 256 * OutInBytes[7] != CalcCRC(OutInBytes, 6)) throw new Exception("Modbus: wrong CRC " + (OutInBytes[6] + 256 * OutInBytes[7]).ToString("X4") + " instead of " + CalcCRC(OutInBytes, 6).ToString("X4") + " in reply (dev: " + devaddr + ")");
                 Thread.Sleep(3);
             }
         }
@@ -246,7 +245,7 @@ namespace ScienceKit
             int CRC = 0xFFFF;
             for (int i = 0; i < Length; i++)
             {
-                CRC ^= (int)Bytes[i];
+                CRC ^= Bytes[i];
                 for (int n = 0; n < 8; n++)
                 {
                     if ((CRC % 2) == 1)
