@@ -28,25 +28,25 @@ public class DeviceNotification : IDisposable
 	}
 
 	public const int WM_DEVICECHANGE = 0x0219;
-	const int DEVICE_NOTIFY_WINDOW_HANDLE = (int)0x0000;
-	const int DEVICE_NOTIFY_SERVICE_HANDLE = (int)0x0001;
+	const int DEVICE_NOTIFY_WINDOW_HANDLE = 0x0000;
+	const int DEVICE_NOTIFY_SERVICE_HANDLE = 0x0001;
 
-	const int DEVICE_NOTIFY_ALL_INTERFACE_CLASSES = (int)0x0004;
+	const int DEVICE_NOTIFY_ALL_INTERFACE_CLASSES = 0x0004;
 
-	public const int DBT_DEVICEARRIVAL = (int)0x8000;
-	const int DBT_DEVICEQUERYREMOVE = (int)0x8001;
-	const int DBT_DEVICEQUERYREMOVEFAILED = (int)0x8002;
-	const int DBT_DEVICEREMOVEPENDING = (int)0x8003;
-	public const int DBT_DEVICEREMOVECOMPLETE = (int)0x8004;
-	const int DBT_DEVICETYPESPECIFIC = (int)0x8005;
-	const int DBT_DEVNODES_CHANGED = (int)7;
-	const int DBT_DEVTYP_OEM = (int)0x0000;
-	const int DBT_DEVTYP_DEVNODE = (int)0x0001;
-	const int DBT_DEVTYP_VOLUME = (int)0x0002;
-	const int DBT_DEVTYP_PORT = (int)0x0003;
-	const int DBT_DEVTYP_NET = (int)0x0004;
-	const int DBT_DEVTYP_DEVICEINTERFACE = (int)0x0005;
-	const int DBT_DEVTYP_HANDLE = (int)0x0006;
+	public const int DBT_DEVICEARRIVAL = 0x8000;
+	const int DBT_DEVICEQUERYREMOVE = 0x8001;
+	const int DBT_DEVICEQUERYREMOVEFAILED = 0x8002;
+	const int DBT_DEVICEREMOVEPENDING = 0x8003;
+	public const int DBT_DEVICEREMOVECOMPLETE = 0x8004;
+	const int DBT_DEVICETYPESPECIFIC = 0x8005;
+	const int DBT_DEVNODES_CHANGED = 7;
+	const int DBT_DEVTYP_OEM = 0x0000;
+	const int DBT_DEVTYP_DEVNODE = 0x0001;
+	const int DBT_DEVTYP_VOLUME = 0x0002;
+	const int DBT_DEVTYP_PORT = 0x0003;
+	const int DBT_DEVTYP_NET = 0x0004;
+	const int DBT_DEVTYP_DEVICEINTERFACE = 0x0005;
+	const int DBT_DEVTYP_HANDLE = 0x0006;
 
 	IntPtr deviceNotificationHandle;
 
@@ -101,7 +101,7 @@ public class DeviceNotification : IDisposable
 				Marshal.PtrToStructure(m.LParam, typeof(DEV_BROADCAST_DEVICEINTERFACE));
 
 			if (deviceInterface.dbcc_devicetype == DBT_DEVTYP_DEVICEINTERFACE)
-				return new Guid (deviceInterface.dbcc_classguid.ToString ());
+				return deviceInterface.dbcc_classguid;
 		}
 		
 		// An empty GUID means the event was not a device-interface event.
@@ -117,7 +117,7 @@ public class DeviceNotification : IDisposable
 				Marshal.PtrToStructure(m.LParam, typeof(DEV_BROADCAST_DEVICEINTERFACE));
 
 			if (deviceInterface.dbcc_devicetype == DBT_DEVTYP_DEVICEINTERFACE)
-				return deviceInterface.dbcc_name.ToString ();
+				return deviceInterface.dbcc_name;
 		}
 		// Null means the event was not a device-interface event.
 		return null;
@@ -175,7 +175,7 @@ public class DeviceNotification : IDisposable
 				break;
 			case DBT_DEVTYP_DEVICEINTERFACE:
 				desc += " DEVTYP_DEVICEINTERFACE InterfaceClass=" + DevBroadcastDeviceInterface.dbcc_classguid.ToString () +
-					" Name=" + DevBroadcastDeviceInterface.dbcc_name.ToString ();
+					" Name=" + DevBroadcastDeviceInterface.dbcc_name;
 				break;
 			case DBT_DEVTYP_HANDLE:
 				desc += " DEVTYP_HANDLE";
