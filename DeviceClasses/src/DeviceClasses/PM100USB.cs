@@ -128,15 +128,15 @@ namespace DeviceClasses
 				throw new Exception("NI-VISA runtime is not installed.");
 			resourceManagerType = iviAssembly.GetType("Ivi.Visa.Interop.ResourceManagerClass");
 			formattedIO488Type = iviAssembly.GetType("Ivi.Visa.Interop.FormattedIO488Class");
-			var immessageType = iviAssembly.GetType("Ivi.Visa.Interop.IMessage");
+			var imessageType = iviAssembly.GetType("Ivi.Visa.Interop.IMessage");
 			rMgr_Open = resourceManagerType.GetMethod("Open");
 			dev_WriteString = formattedIO488Type.GetMethod("WriteString");
 			dev_ReadString = formattedIO488Type.GetMethod("ReadString");
 			dev_IO = formattedIO488Type.GetProperty("IO");
-			dev_IO_Timeout = immessageType.GetProperty("Timeout");
-			dev_IO_Clear = immessageType.GetMethod("Clear");
-			dev_IO_Close = immessageType.GetMethod("Close");
-			dev_IO_LastStatus = immessageType.GetProperty("LastStatus");
+			dev_IO_Timeout = imessageType.GetProperty("Timeout");
+			dev_IO_Clear = imessageType.GetMethod("Clear");
+			dev_IO_Close = imessageType.GetMethod("Close");
+			dev_IO_LastStatus = imessageType.GetProperty("LastStatus");
 			resourceName = ResourceName;
 			// A VISA USB name has the form "USB0::vendor::model::serial::INSTR", so part 0 is the
 			// port and part 3 is the serial. A name with fewer than four parts throws here.
@@ -307,12 +307,12 @@ namespace DeviceClasses
 		public void ZeroAdjust()
 		{
 			SendCommand("SENS:CORR:COLL:ZERO:INIT");	
-			var zastart = DateTime.Now;
+			var zeroAdjustStart = DateTime.Now;
 			// Polls every 100 ms while the status reads 1, and gives up after 5 s.
 			do 
 			{
 				Thread.Sleep(100);
-				if(DateTime.Now - zastart > TimeSpan.FromSeconds(5)) 
+				if(DateTime.Now - zeroAdjustStart > TimeSpan.FromSeconds(5)) 
 					throw new Exception("Timeout during Zero Adjust."); 
 			} while(ReadInteger("SENS:CORR:COLL:ZERO:STAT?")==1);
 		}
