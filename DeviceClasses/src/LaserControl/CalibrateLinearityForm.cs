@@ -423,7 +423,7 @@ namespace LaserControl
 
                     if (polynomialRadioButton.Checked)
                     {
-                        fit.AddPoint((double)SetPower, (double)measP);
+                        fit.AddPoint(SetPower, measP);
                         // A cubic is determined only from four points on, so the boxes and the
                         // Write button stay untouched until then.
                         if (fit.NumPoints > fitDegree)
