@@ -199,8 +199,8 @@ namespace ScienceKit
 				}
 				
 				// Infer numbers of header lines and footer lines: go from beginning until a line with a number appears, and from the end.
-				int numHeaderLines1	= 0;
-				int numFooterLines1 = 0;
+				int numHeaderLines	= 0;
+				int numFooterLines = 0;
 				i = 0;
 				// When transposed, header and footer "lines" are leading and trailing fields of
 				// the first line, so only line 0 decides how many there are.
@@ -215,11 +215,11 @@ namespace ScienceKit
 							throw new Exception ("No numerical data found in file.");						
 						}
 					}
-					numHeaderLines1 = i;
+					numHeaderLines = i;
 					i = firstLine.Length - 1;
 					while (Double.IsNaN (firstLine[i]))
 						i--;
-					numFooterLines1 = firstLine.Length - 1 - i;
+					numFooterLines = firstLine.Length - 1 - i;
 					
 				} else {
 					// If table is not transposed: find first line that contains number in first column
@@ -231,13 +231,13 @@ namespace ScienceKit
 							throw new Exception ("No numerical data found in file.");
 						}
 					}
-					numHeaderLines1 = i;
+					numHeaderLines = i;
 					i = numLines - 1;
 					while (Double.IsNaN (ParseFirstColumn (Text, lineStarts[i], lineLengths[i])))
 						i--;
-					numFooterLines1 = numLines - 1 - i;
+					numFooterLines = numLines - 1 - i;
 				}
-				log.AppendLine ("The file has " + numHeaderLines1 + " header lines and " + numFooterLines1 + " footer lines.");
+				log.AppendLine ("The file has " + numHeaderLines + " header lines and " + numFooterLines + " footer lines.");
 				
 				// Find complete data table, and count columns.
 				int minColumns = Int32.MaxValue;
@@ -245,12 +245,12 @@ namespace ScienceKit
 					log.AppendLine ("Assuming the table is strictly rectangular (required for transposition).");
 					// Transposition assumes every line has the same field count as the sample
 					// line. A shorter line would make the indexing below go out of range.
-					numDataLines = numColumns - numHeaderLines1 - numFooterLines1;
+					numDataLines = numColumns - numHeaderLines - numFooterLines;
 					numDataColumns = numLines;
 					minColumns = numLines;
 				} else {
-					numDataLines = numLines - numHeaderLines1 - numFooterLines1;
-					for (i = numHeaderLines1; i < numLines - numFooterLines1; i++) {
+					numDataLines = numLines - numHeaderLines - numFooterLines;
+					for (i = numHeaderLines; i < numLines - numFooterLines; i++) {
 						int n;
 						n = CountColumns (Text, lineStarts[i], lineLengths[i]);
 						if (n > numDataColumns)
@@ -266,68 +266,68 @@ namespace ScienceKit
 				
 				// Now get the actual data.
 				Data = new double[numDataColumns, numDataLines];
-				HeaderLines = new string[numHeaderLines1];
-				FooterLines = new string[numFooterLines1];
+				HeaderLines = new string[numHeaderLines];
+				FooterLines = new string[numFooterLines];
 				
 				if (transposed) {
 					for (i = 0; i < numLines; i++) {
 						string[] columnInCurrentLine = SplitLine (Text, lineStarts[i], lineLengths[i]);
-						for (int j = numHeaderLines1; j < numColumns - numFooterLines1; j++) {
+						for (int j = numHeaderLines; j < numColumns - numFooterLines; j++) {
 							double number;
 							// Decimal commas are turned into points before parsing with the
 							// invariant culture, so "1,5" and "1.5" both read as 1.5. Unparsable
 							// cells become NaN.
 							if (Double.TryParse (columnInCurrentLine[j].Replace (',','.'), NumberStyles.Any, NumberFormatInfo.InvariantInfo, out number)) {
-								Data[i, j - numHeaderLines1] = number;
+								Data[i, j - numHeaderLines] = number;
 							} else {
-								Data[i, j - numHeaderLines1] = Double.NaN;
+								Data[i, j - numHeaderLines] = Double.NaN;
 							}
 						}
 						if (i == 0) {
-							for (int j = 0; j < numHeaderLines1; j++) {
+							for (int j = 0; j < numHeaderLines; j++) {
 								HeaderLines[j] = columnInCurrentLine[j];
 							}
-							for (int j = 0; j < numFooterLines1; j++) {
-								FooterLines[j] = columnInCurrentLine[numColumns - numFooterLines1 + j];
+							for (int j = 0; j < numFooterLines; j++) {
+								FooterLines[j] = columnInCurrentLine[numColumns - numFooterLines + j];
 							}							
 						} else {
-							for (int j = 0; j < numHeaderLines1; j++) {
+							for (int j = 0; j < numHeaderLines; j++) {
 								// Each transposed header field gathers the matching field of every
 								// line, joined with the column delimiter.
 								HeaderLines[j] += columnDelimiter + columnInCurrentLine[j];
 							}
-							for (int j = 0; j < numFooterLines1; j++) {
-								FooterLines[j] += columnDelimiter + columnInCurrentLine[numColumns - numFooterLines1 + j];
+							for (int j = 0; j < numFooterLines; j++) {
+								FooterLines[j] += columnDelimiter + columnInCurrentLine[numColumns - numFooterLines + j];
 							}
 						}
 					}					
 				} else {				
-					for (i = numHeaderLines1; i < numLines - numFooterLines1; i++) {
+					for (i = numHeaderLines; i < numLines - numFooterLines; i++) {
 						double[] lineData;
 						lineData = ParseLine (Text, lineStarts[i], lineLengths[i]);
 						// Cells missing from a shorter line are NaN, as unparsable ones are.
 						for (int j = 0; j < numDataColumns; j++) {
-							Data[j, i - numHeaderLines1] = j < lineData.Length ? lineData[j] : Double.NaN;
+							Data[j, i - numHeaderLines] = j < lineData.Length ? lineData[j] : Double.NaN;
 						}
 					}
-					for (i = 0; i < numHeaderLines1; i++) {
+					for (i = 0; i < numHeaderLines; i++) {
 						HeaderLines[i] = Text.Substring (lineStarts[i], lineLengths[i]);
 					}
-					for (i = 0; i < numFooterLines1; i++) {
-						FooterLines[i] = Text.Substring (lineStarts[i + numLines - numFooterLines1], lineLengths[i + numLines - numFooterLines1]);
+					for (i = 0; i < numFooterLines; i++) {
+						FooterLines[i] = Text.Substring (lineStarts[i + numLines - numFooterLines], lineLengths[i + numLines - numFooterLines]);
 					}
 				}
-				if (numHeaderLines1 > 0) {
+				if (numHeaderLines > 0) {
 					// The last header line supplies the column headers only if it splits into
 					// exactly numDataColumns fields.
-					string[] columnsInLastHeaderLine = SplitLine (HeaderLines[numHeaderLines1 - 1]);
+					string[] columnsInLastHeaderLine = SplitLine (HeaderLines[numHeaderLines - 1]);
 					if (columnsInLastHeaderLine.Length == numDataColumns)
 						ColumnHeaders = columnsInLastHeaderLine;
 				}
 				if (ColumnHeaders == null)
 					log.AppendLine ("No line with column headers found.");
 				else
-					log.AppendLine ("Column headers: " + HeaderLines[numHeaderLines1 - 1].Replace ('\t', ' '));
+					log.AppendLine ("Column headers: " + HeaderLines[numHeaderLines - 1].Replace ('\t', ' '));
 			}
 			catch (Exception x) {
 				log.AppendLine ("ERROR: " + x.Message);
