@@ -326,9 +326,9 @@ namespace DeviceSupport
 			(device as RgbLaser).WriteString("C_IOP_POWERTABLE", power);
 		}
 
-		public void WriteString(string str1, string str2)
+		public void WriteString(string command, string value)
 		{
-			(device as RgbLaser).WriteString(str1, str2);
+			(device as RgbLaser).WriteString(command, value);
 		}
     }
 }
